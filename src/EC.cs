@@ -225,7 +225,7 @@ namespace HkeyTray
                 // Unlike the fan speeds, the battery words are little-endian, low byte first.
                 _battery.Voltage = _ECData_WMI12[8] + (_ECData_WMI12[9] << 8);
                 _battery.TotalCurrent = _ECData_WMI12[10] + (_ECData_WMI12[11] << 8) + _ECData_WMI12[12] + (_ECData_WMI12[13] << 8);
-                _battery.Current = _ECData_WMI12[14] + (_ECData_WMI12[9] << 15);
+                _battery.Current = _ECData_WMI12[14] + (_ECData_WMI12[15] << 8);
                 return _battery;
             }
             set { _battery = value; }
