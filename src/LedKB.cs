@@ -7,9 +7,6 @@ using System.Text;
 using System.Drawing;
 using Microsoft.Win32;
 using System.Threading;
-using GAMEFEET;
-using UrSound;
-using BxLock;
 
 namespace HkeyTray
 {

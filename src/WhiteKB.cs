@@ -7,9 +7,7 @@ using System.Reflection.Emit;
 using System.CodeDom.Compiler;
 using Microsoft.Win32;
 using System.Security.AccessControl;
-using IntelOverclockingSDK;
 
-using gamefeetlib;
 
 namespace HkeyTray
 {
