@@ -1,0 +1,148 @@
+using System.Windows.Forms;
+using Xunit;
+
+namespace HkeyTray.Tests
+{
+    /// <summary>
+    /// Job 1 (start) and the tray's own menu and icon (jobs 2 to 5).
+    /// </summary>
+    [Collection("tray")]
+    public class StartTests
+    {
+        private readonly Tray tray;
+
+        public StartTests(Tray tray)
+        {
+            this.tray = tray;
+        }
+
+        [Fact]
+        public void FirstRunWritesDefaultsDecodesFeaturesAndShowsTray()
+        {
+            Assert.Equal(1, tray.Reg("", "HotkeyStatus"));
+            Assert.Equal("True", tray.Reg("", "ShowOSD"));
+            // The keyboards' defaults ask the firmware for the LED sleep time.
+            Assert.Contains("firmware: GetBarCode() -> 0", tray.Lines());
+            // Profiles, fan curves (percent duties) and keyboard settings.
+            Assert.Equal(30, tray.Reg("quiet", "KBSleepTimer"));
+            Assert.Equal(1, tray.Reg("pwrsaving", "PowerConveration"));
+            Assert.Equal(60, tray.Reg(@"EC\Fan1", "Default_T2"));
+            Assert.Equal(50, tray.Reg(@"EC\Fan1", "Default_D2"));
+            Assert.Equal(2, tray.Reg("LED", "KBType"));
+            // Capabilities: 70 (docking), 82 (charge control), 122 before 84 (GPU switch state).
+            Assert.True(Global.features.WithDocking);
+            Assert.Equal(1, Global.features.BatteryChargeControl);
+            Assert.True(Global.features.Support3LedKB);
+            Assert.Equal("1", tray.Reg("", "GPUSwicthStatus"));
+            Assert.Equal("32", tray.Reg("", "SupportWakeUpOnLAN"));
+            // The icon shows the current profile; the menu checks the system language.
+            Assert.True(tray.OnUi(() => tray.Field<NotifyIcon>("notifyIcon1").Visible && tray.Field<NotifyIcon>("notifyIcon1").Icon != null));
+            Assert.Equal("en-us", tray.Reg("UI", "language"));
+            Assert.True(tray.OnUi(() => tray.Field<ToolStripMenuItem>("en_us").Checked));
+            Assert.False(tray.OnUi(() => tray.Field<ToolStripMenuItem>("KeyboardOptionToolStripMenuItem").Available));
+        }
+
+        [Fact, Trait("machine", "later")]
+        public void LaterRunLoadsStoredSettingsWithoutWritingDefaults()
+        {
+            Assert.Equal(1, tray.Reg("", "HotkeyStatus"));
+            Assert.DoesNotContain("firmware: GetBarCode() -> 0", tray.Lines());
+            Assert.Equal(tray.Reg("", "CurrentMode"), Global.myDevice.current_mode.Name.ToString());
+            Assert.True(tray.OnUi(() => tray.Field<ToolStripMenuItem>("en_us").Checked));
+            Assert.True(tray.OnUi(() => tray.Field<ToolStripMenuItem>("oSDToolStripMenuItem1").Checked));
+        }
+
+        [Fact]
+        public void OsdMenuItemSwitchesTheOsdOff()
+        {
+            tray.Click("oSDToolStripMenuItem1");
+            try
+            {
+                Assert.Equal("False", tray.Reg("", "ShowOSD"));
+                tray.HideOsd();
+                int mark = tray.Mark();
+                tray.Event(204);
+                tray.WaitForNotice(mark, 2, 1, "08 01 00 00");
+                Assert.Null(tray.Osd);
+            }
+            finally
+            {
+                tray.Click("oSDToolStripMenuItem1");
+            }
+            Assert.Equal("True", tray.Reg("", "ShowOSD"));
+            tray.Event(203);
+            Assert.Equal("osd_scr_off", tray.Osd);
+        }
+
+        [Fact]
+        public void IconDoubleClickStartsTheControlCenterAndClosesItWhenOpen()
+        {
+            tray.CopyData(2, 1, 16);
+            Assert.True(Tray.Until(() => Global.myCC_status == Global.CC_status.close));
+            int mark = tray.Mark();
+            tray.DoubleClickIcon();
+            tray.WaitFor(mark, "program: cc.exe");
+            Assert.Equal(Global.CC_status.loading, Global.myCC_status);
+            // The control center says it is open; a double-click then closes it.
+            tray.CopyData(2, 1, 15);
+            Assert.True(Tray.Until(() => Global.myCC_status == Global.CC_status.open));
+            tray.DoubleClickIcon();
+            Assert.Equal(Global.CC_status.close, Global.myCC_status);
+            Assert.Empty(System.Diagnostics.Process.GetProcessesByName("cc"));
+        }
+
+        [Fact]
+        public void LanguageMenuStoresLanguageMovesCheckAndRestartsOpenControlCenter()
+        {
+            tray.OpenControlCenter();
+            int mark = tray.Mark();
+            tray.Click("de");
+            try
+            {
+                Assert.Equal("de", tray.Reg("UI", "language"));
+                Assert.True(tray.OnUi(() => tray.Field<ToolStripMenuItem>("de").Checked));
+                Assert.False(tray.OnUi(() => tray.Field<ToolStripMenuItem>("en_us").Checked));
+                tray.WaitFor(mark, "program: cc.exe", 10000);
+            }
+            finally
+            {
+                tray.Click("en_us");
+            }
+        }
+    }
+
+    [Collection("tray")]
+    public class WhiteKeyboardMachineTests
+    {
+        private readonly Tray tray;
+
+        public WhiteKeyboardMachineTests(Tray tray)
+        {
+            this.tray = tray;
+        }
+
+        [Fact, Trait("machine", "white")]
+        public void KeyboardOptionMenuClosesControlCenterAndStartsQueryKB()
+        {
+            Assert.True(Global.features.SupportOptionWhiteKB);
+            tray.OpenControlCenter();
+            int mark = tray.Mark();
+            tray.Click("KeyboardOptionToolStripMenuItem");
+            tray.WaitFor(mark, "program: QueryKB.exe");
+            Assert.Equal(Global.CC_status.close, Global.myCC_status);
+            Assert.Empty(System.Diagnostics.Process.GetProcessesByName("cc"));
+        }
+
+        [Fact, Trait("machine", "white")]
+        public void WhiteKeyboardLevelHotkeyShowsLevelAndTellsControlCenter()
+        {
+            int mark = tray.Mark();
+            tray.Event(138);
+            // The firmware reports the level the tray set at start (5, the first run's default).
+            tray.WaitFor(mark, "firmware: GetWhiteLedKB() -> 5");
+            Assert.Equal("osd_whitekb_5", tray.Osd);
+            Assert.Equal(5, tray.Reg("LED", "KBbrightness"));
+            tray.WaitForNotice(mark, 2, 2, "04 05");
+        }
+    }
+}
