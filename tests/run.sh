@@ -46,7 +46,7 @@ run "3-zone RGB keyboard, started again" "" -trait machine=later
 fresh
 run "per-key RGB keyboard" "FIRMWARE_KBType=3" -trait machine=perkey
 fresh
-run "white keyboard option" "FIRMWARE_GetTP_SW=1 FIRMWARE_KBType=1" -trait machine=white
+run "white keyboard option, no wireless adapter" "FIRMWARE_GetTP_SW=1 FIRMWARE_KBType=1 STUB_WLAN_COUNT=0" -trait machine=white
 echo "$((total - failures)) passed, $failures failed"
 [ "$failures" -eq 0 ] || failed=1
 exit "$failed"

@@ -176,6 +176,30 @@ namespace HkeyTray.Tests
     }
 
     [Collection("tray")]
+    public class ThreeZoneMachineRuleTests
+    {
+        private readonly Tray tray;
+
+        public ThreeZoneMachineRuleTests(Tray tray)
+        {
+            this.tray = tray;
+        }
+
+        [Fact]
+        public void PerKeyCommandsLeaveAThreeZoneKeyboardAlone()
+        {
+            int mark = tray.Mark();
+            tray.CopyData(2, 2, 18, 3, 2);
+            tray.CopyData(2, 2, 17);
+            tray.CopyData(2, 2, 16, 0, 30, 0);
+            tray.WaitFor(mark, "firmware: SystemControlFunction(" + ((0x18u << 24) + 30) + ")");
+            // No per-key keyboard command (SetKBLED sub-commands 0xC0 to 0xC6) reaches the firmware.
+            Assert.DoesNotContain(tray.Since(mark), l => l.StartsWith("firmware: SetKBLED(")
+                && (uint.Parse(l.Substring(19, l.IndexOf(')') - 19)) >> 24) is uint sub && sub >= 0xC0 && sub <= 0xC6);
+        }
+    }
+
+    [Collection("tray")]
     public class PerKeyControlCenterTests
     {
         private readonly Tray tray;

@@ -76,4 +76,27 @@ namespace HkeyTray.Tests
             Assert.Equal(Global.myDevice.current_mode.HeadPhone, tray.Reg("Audio", "HeadPhone"));
         }
     }
+
+    [Collection("tray")]
+    public class NoWirelessMachineTests
+    {
+        private readonly Tray tray;
+
+        public NoWirelessMachineTests(Tray tray)
+        {
+            this.tray = tray;
+        }
+
+        [Fact, Trait("machine", "white")]
+        public void WithoutWirelessAdapterTheAirplaneHotkeyIsOffAndTheLedNotFollowed()
+        {
+            Assert.Contains("firmware: SetAirplaneOsd(0) -> 0", tray.Lines());
+            Assert.Equal("True", tray.Reg("", "Disable_Airplane"));
+            int mark = tray.Mark();
+            tray.Console("RegistryValueChangeEvent 1");
+            tray.Event(201);
+            tray.WaitForNotice(mark, 2, 1, "07 00 00 00");
+            Assert.DoesNotContain(tray.Since(mark), l => l.Contains("SystemControlFunction(" + ((26u << 24) + 1) + ")"));
+        }
+    }
 }
