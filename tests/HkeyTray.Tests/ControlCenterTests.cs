@@ -173,17 +173,6 @@ namespace HkeyTray.Tests
             tray.WaitFor(mark, "firmware: SystemControlFunction(" + ((1u << 24) + 6) + ")");
             tray.WaitForNotice(mark, 2, 1, "0A 06");
         }
-    }
-
-    [Collection("tray")]
-    public class ThreeZoneMachineRuleTests
-    {
-        private readonly Tray tray;
-
-        public ThreeZoneMachineRuleTests(Tray tray)
-        {
-            this.tray = tray;
-        }
 
         [Fact]
         public void PerKeyCommandsLeaveAThreeZoneKeyboardAlone()
@@ -196,17 +185,6 @@ namespace HkeyTray.Tests
             // No per-key keyboard command (SetKBLED sub-commands 0xC0 to 0xC6) reaches the firmware.
             Assert.DoesNotContain(tray.Since(mark), l => l.StartsWith("firmware: SetKBLED(")
                 && (uint.Parse(l.Substring(19, l.IndexOf(')') - 19)) >> 24) is uint sub && sub >= 0xC0 && sub <= 0xC6);
-        }
-    }
-
-    [Collection("tray")]
-    public class PerKeyControlCenterTests
-    {
-        private readonly Tray tray;
-
-        public PerKeyControlCenterTests(Tray tray)
-        {
-            this.tray = tray;
         }
 
         [Fact, Trait("machine", "perkey")]

@@ -129,17 +129,6 @@ namespace HkeyTray.Tests
             tray.Event(80);
             Assert.False(Global.features.NBC_CPU_Running);
         }
-    }
-
-    [Collection("tray")]
-    public class PerKeyMachineTests
-    {
-        private readonly Tray tray;
-
-        public PerKeyMachineTests(Tray tray)
-        {
-            this.tray = tray;
-        }
 
         [Fact, Trait("machine", "perkey")]
         public void PerKeyBacklightHotkeysStepBrightnessAndSwitchIt()

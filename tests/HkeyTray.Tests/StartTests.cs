@@ -109,17 +109,6 @@ namespace HkeyTray.Tests
                 tray.Click("en_us");
             }
         }
-    }
-
-    [Collection("tray")]
-    public class WhiteKeyboardMachineTests
-    {
-        private readonly Tray tray;
-
-        public WhiteKeyboardMachineTests(Tray tray)
-        {
-            this.tray = tray;
-        }
 
         [Fact, Trait("machine", "white")]
         public void KeyboardOptionMenuClosesControlCenterAndStartsQueryKB()

@@ -75,17 +75,6 @@ namespace HkeyTray.Tests
             tray.WaitForNotice(mark, 2, 1, "0C 01 00 00");
             Assert.Equal(Global.myDevice.current_mode.HeadPhone, tray.Reg("Audio", "HeadPhone"));
         }
-    }
-
-    [Collection("tray")]
-    public class NoWirelessMachineTests
-    {
-        private readonly Tray tray;
-
-        public NoWirelessMachineTests(Tray tray)
-        {
-            this.tray = tray;
-        }
 
         [Fact, Trait("machine", "white")]
         public void WithoutWirelessAdapterTheAirplaneHotkeyIsOffAndTheLedNotFollowed()
