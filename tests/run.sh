@@ -19,6 +19,17 @@ bin=src/bin/Debug/net48
 # The console runner runs from the tray's folder, so that Application.StartupPath is the tray's.
 cp -f "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472/* "$bin/"
 
+# One X server for every run (under Xvfb when no DISPLAY is set).
+if [ -z "${DISPLAY:-}" ]; then
+  n=90
+  while [ -e "/tmp/.X$n-lock" ]; do n=$((n + 1)); done
+  Xvfb ":$n" -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 &
+  xvfb=$!
+  trap 'kill "$xvfb"' EXIT
+  export DISPLAY=":$n"
+  for _ in $(seq 100); do [ -e "/tmp/.X11-unix/X$n" ] && break; sleep 0.1; done
+fi
+
 failed=0 total=0 failures=0
 home='' registry=''
 summary=$(mktemp)
@@ -33,7 +44,7 @@ run() { # $1: the machine; $2: the stand-in firmware's settings (VAR=value ...);
   # shellcheck disable=SC2086
   env HOME="$home" MONO_REGISTRY_PATH="$registry" LANG=en_US.UTF-8 MONO_IOMAP=all \
       PATH="$PWD/$bin:$PATH" STUBS_LOG="$(mktemp)" $settings \
-      xvfb-run -a mono "$bin/xunit.console.exe" "$bin/HkeyTray.Tests.dll" -noappdomain -parallel none -noshadow "$@" \
+      mono "$bin/xunit.console.exe" "$bin/HkeyTray.Tests.dll" -noappdomain -parallel none -noshadow "$@" \
       | tee "$summary" || failed=1
   local counts
   counts=$(grep -Eo 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$summary" | grep -Eo '[0-9]+' | tr '\n' ' ')
