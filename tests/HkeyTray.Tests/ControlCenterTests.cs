@@ -102,6 +102,13 @@ namespace HkeyTray.Tests
         }
 
         [Fact]
+        public void TextBoxMessageShowsItsText()
+        {
+            tray.CopyData(1, 0, System.Text.Encoding.Unicode.GetBytes("Hello"));
+            Assert.Equal("Hello", tray.CloseMessageBox());
+        }
+
+        [Fact]
         public void FirmwareWritePassThroughIgnoresShortAndKeyboardWritesAndRoundsFanOffset()
         {
             int mark = tray.Mark();

@@ -95,6 +95,12 @@ namespace HkeyTray.Tests
             tray.Event(135);
             Assert.Equal("osd_battery_off", tray.Osd);
             Assert.Equal(0, Global.features.BatteryCharge);
+            // Charging on again warns in a message box, which waits for its OK.
+            var charge = System.Threading.Tasks.Task.Run(() => tray.Event(136));
+            Assert.Contains("AC adapter", tray.CloseMessageBox());
+            Assert.True(charge.Wait(5000));
+            Assert.Equal("osd_battery_on", tray.Osd);
+            Assert.Equal(1, Global.features.BatteryCharge);
         }
 
         [Fact]

@@ -79,6 +79,20 @@ namespace HkeyTray.Tests
             typeof(Form1).GetMethod("notifyIcon1_MouseDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(Form, new object[] { null, new MouseEventArgs(MouseButtons.Left, 2, 0, 0, 0) }));
 
+        /// <summary>
+        /// Waits for the message box the tray opens, closes it as its OK button would and returns its
+        /// text (Mono's message box keeps it in msgbox_text).
+        /// </summary>
+        public string CloseMessageBox()
+        {
+            Form box = null;
+            Assert.True(Until(() => (box = Application.OpenForms.Cast<Form>()
+                .FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null), "no message box");
+            string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+            box.Invoke((MethodInvoker)box.Close);
+            return text;
+        }
+
         /// <summary>The name of the picture the OSD shows now, or null while it is hidden.</summary>
         public string Osd => OnUi(() =>
         {
