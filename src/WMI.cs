@@ -48,7 +48,7 @@ namespace HkeyTray
             watcher.EventArrived += new EventArrivedEventHandler(watcher_EventArrived);
             watcher.Start();
             ///Path
-            strMyPath = Path.GetDirectoryName(Assembly.GetAssembly(typeof(WMI)).CodeBase);
+            strMyPath = Path.GetDirectoryName(Assembly.GetAssembly(typeof(WMI)).Location);
             string DelStr = @"file:\";
             if (strMyPath.Contains(DelStr))
                 strMyPath = strMyPath.Substring(DelStr.Length, (strMyPath.Length - DelStr.Length));
