@@ -316,7 +316,14 @@ namespace HkeyTray
 
         public void SetKBOnOff()
         {
-
+            if (Global.features.Support3LedKB)
+            {
+                Global.myDevice.myLedKB.SetLEDKBOnOff();
+            }
+            else if (Global.features.SupportPerkeydKB)
+            {
+                Global.myDevice.myLEDPerKey.Perkey_SetLedBrightnessAndSpeed();
+            }
         }
 
         /// <summary>
