@@ -310,6 +310,11 @@ namespace HkeyTray
                 Global.myDevice.myWhiteKB.myKB._iKbSleepLEDTimer = value;
                 Global.myDevice.myWhiteKB.SetKBLEDSleepTimer();
             }
+            else if (SupportPerkeydKB)
+            {
+                // The per-key keyboard's timer, as LedKB.SetKBLEDSleepTimer sends it.
+                Global.wmi.SetWMI(121, 0x18, (uint)value);
+            }
         }
 
         /// <summary>
