@@ -76,7 +76,6 @@ namespace HkeyTray
         public bool SupportWmi3dHp;
         public bool SupportXMP;
         public bool SupportXTU_Fan;
-        public bool Support_MAXQ_FAN;
         public bool Support3LedKB;
         public bool Support3dHeadphone;
         public bool Support6WhKb;
@@ -134,6 +133,14 @@ namespace HkeyTray
         public bool SupportHW_P_state
         {
             get { return Convert.ToBoolean(Registry.GetValue("HKEY_CURRENT_USER\\Software\\ControlCenter2.0", "SupportHW_P_state", "False")); }
+        }
+
+        /// <summary>
+        /// CheckNV_MaxQ stores "True" or "False" on the first run; a missing value reads as false.
+        /// </summary>
+        public bool Support_MAXQ_FAN
+        {
+            get { return Convert.ToBoolean(Registry.GetValue("HKEY_CURRENT_USER\\Software\\ControlCenter2.0", "Support_MAXQ_FAN", "False")); }
         }
 
         public int LeftWinKeys
@@ -417,7 +424,7 @@ namespace HkeyTray
         public void CheckNV_MaxQ()
         {
             GPU gpu = Global.myDevice.myGPU;
-            Support_MAXQ_FAN = gpu.GetGPU_Info() == 0 && gpu.GPUName != null && gpu.GPUName.Contains("Max-Q");
+            Registry.SetValue("HKEY_CURRENT_USER\\Software\\ControlCenter2.0", "Support_MAXQ_FAN", gpu.GetGPU_Info() == 0 && gpu.GPUName != null && gpu.GPUName.Contains("Max-Q"));
         }
 
         public void LockGPUBase()
