@@ -1,4 +1,5 @@
 using System;
+using System.Management;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using Native.DisplaySettings;
@@ -198,8 +199,28 @@ namespace HkeyTray
 
         private void DiskMonitor_Tick(object sender, EventArgs e)
         {
-            // No disk temperature source without a SMART reader; 0 reports "no reading".
-            Global.wmi.SetWMI(44, 0);
+            // The drive's SMART data: 12-byte attribute entries from offset 2; attribute 194 (0xC2)
+            // is the temperature, its first raw byte at entry offset 5. No drive, no report.
+            try
+            {
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\WMI", "SELECT * FROM MSStorageDriver_ATAPISmartData");
+                foreach (ManagementObject drive in searcher.Get())
+                {
+                    byte[] smart = (byte[])drive["VendorSpecific"];
+                    for (int i = 2; i + 12 <= smart.Length; i += 12)
+                    {
+                        if (smart[i] == 0xC2)
+                        {
+                            Global.wmi.SetWMI(44, smart[i + 5]);
+                            return;
+                        }
+                    }
+                }
+            }
+            catch (ManagementException ex)
+            {
+                DebugLog.WriteDbgLog2Outlog(ex.Message);
+            }
         }
 
         public void ESS_Beep_stop()

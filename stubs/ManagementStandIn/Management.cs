@@ -92,8 +92,9 @@ namespace System.Management
         }
 
         /// <summary>
-        /// The instances of the Win32 classes the tray asks for, one each; any property may be set
-        /// in the data file as "Class.Property=value".
+        /// The instances of the classes the tray asks for, one each; any property may be set in the
+        /// data file as "Class.Property=value". A drive's SMART data (hex bytes) is one drive; without
+        /// that line there is none.
         /// </summary>
         internal static List<ManagementObject> Instances(string className)
         {
@@ -101,10 +102,14 @@ namespace System.Management
             switch (className)
             {
                 case "Win32_BaseBoard": defaults = new[] { "Product", "NB-Base", "Manufacturer", "Notebook" }; break;
-                case "Win32_OperatingSystem": defaults = new[] { "OSArchitecture", "64-bit" }; break;
-                case "Win32_SoundDevice":
-                    defaults = new[] { "DeviceID", @"HDAUDIO\FUNC_01&VEN_10EC&DEV_0892&SUBSYS_15581234&REV_1003\4&2F1A4C3&0&0001" };
-                    break;
+                case "Win32_OperatingSystem": defaults = new string[0]; break;
+                case "MSStorageDriver_ATAPISmartData":
+                    string smart = Firmware.Value(className + ".VendorSpecific");
+                    if (smart == null)
+                        return new List<ManagementObject>();
+                    var drive = new ManagementObject(className);
+                    drive["VendorSpecific"] = Firmware.ParseHex(smart);
+                    return new List<ManagementObject> { drive };
                 default: throw new ManagementException("Invalid class: " + className);
             }
             var instance = new ManagementObject(className);
