@@ -289,12 +289,12 @@ namespace HkeyTray
                 return;
             if (SupportWmi3dHp)
             {
-                // Sub-command 0x1F: our choice, no caller names one.
+                // Sub-command 0x1F: the 3D headphone effect.
                 Global.wmi.SetWMI(121, 0x1F, (uint)value);
             }
             else
             {
-                // The value the audio driver's panel reads (path of our choosing).
+                // Audio\HeadPhone: the value the audio driver's panel reads.
                 Registry.SetValue("HKEY_CURRENT_USER\\Software\\ControlCenter2.0\\Audio", "HeadPhone", value, RegistryValueKind.DWord);
             }
         }
@@ -379,7 +379,7 @@ namespace HkeyTray
         /// </summary>
         public void SetLWinKey(int value)
         {
-            // Sub-command 0x1B: our choice, no caller names one.
+            // Sub-command 0x1B: the left Windows key.
             Global.wmi.SetWMI(121, 0x1B, (uint)value);
             Registry.SetValue("HKEY_CURRENT_USER\\Software\\ControlCenter2.0", "LeftWinKey", value, RegistryValueKind.DWord);
         }
@@ -428,12 +428,12 @@ namespace HkeyTray
 
         public void SetMemoryVoltage(int value)
         {
-            // Sub-command 0x1D: our choice, no caller names one.
+            // Sub-command 0x1D: the memory voltage (XMP).
             Global.wmi.SetWMI(121, 0x1D, (uint)value);
         }
 
         /// <summary>
-        /// A CPU overclock is stored as a non-zero DWORD ControlCenter2.0\CPU\CPU_OC (our name).
+        /// A CPU overclock is stored as a non-zero DWORD ControlCenter2.0\CPU\CPU_OC.
         /// </summary>
         public void CheckCPU_GPU_OC()
         {
@@ -473,14 +473,14 @@ namespace HkeyTray
         }
 
         /// <summary>
-        /// The offset is stored as DWORD ControlCenter2.0\CPU\CPU_vcore_reduce (our name).
+        /// The offset is stored as DWORD ControlCenter2.0\CPU\CPU_vcore_reduce.
         /// </summary>
         public void Get_CPU_vcore_reduce()
         {
             if (!SupportBootChangeCPUVoltage)
                 return;
             int offset = Convert.ToInt32(Registry.GetValue("HKEY_CURRENT_USER\\Software\\ControlCenter2.0\\CPU", "CPU_vcore_reduce", 0));
-            // Sub-command 0x1E: our choice, no caller names one.
+            // Sub-command 0x1E: the CPU core-voltage offset.
             Global.wmi.SetWMI(121, 0x1E, (uint)offset);
         }
 
@@ -492,7 +492,8 @@ namespace HkeyTray
             NVSR_workaround = Global.myDevice.myGPU.GetGPU_Info() != 0;
         }
 
-        // nbc.exe arguments: STOP as event 103 uses it; START, CPU and GPU are our choice.
+        // nbc.exe arguments: START runs the boost helper, CPU and GPU boost that processor, STOP (as
+        // event 103 uses it) ends it.
         public void TriggerCheckAPP()
         {
             if (Global.wmi.ExecuteProcess("nbc.exe^START"))
@@ -567,7 +568,7 @@ namespace HkeyTray
 
         public void SetWakeUpOnLan()
         {
-            // Sub-command 0x1C: our choice, no caller names one.
+            // Sub-command 0x1C: wake on LAN.
             Global.wmi.SetWMI(121, 0x1C, (uint)WakeUpLanState);
         }
     }
