@@ -364,9 +364,12 @@ namespace HkeyTray
             SupportI2C_TP = (Global.wmi.GetWMI(96) & 0x2) == 0x2;
         }
 
+        /// <summary>
+        /// The touchpad's state (GetTouchPadState): 1 while it is on.
+        /// </summary>
         public bool GetI2C_TP()
         {
-            return (Global.wmi.GetWMI(96) & 0x4) == 0x4;
+            return Global.wmi.GetWMI(9) == 1;
         }
 
         public void SetI2C_TP(bool on)

@@ -25,12 +25,18 @@ namespace System.Management
             "SetColorKey SetSensor SetEnergyStar SetOS SetNVIDIA SetMuteButton SetDocking SetMenu EmulatedButton USB " +
             "SetBrightnessLevel SetBacklightOff SetKBLED SetFanDuty SetFanAutoDuty SetECResumerTimer SetH2RAMIndex " +
             "SetCCDLED TalkECVolume WritetH2RAM TalkECTime TalkBIOS3G SystemControlFunction").Split(' '));
-        static readonly HashSet<string> Packages = new HashSet<string> { "Package1", "GetECLiveInfo", "PackageReadEC" };
+        static readonly HashSet<string> Packages = new HashSet<string> { "GetECLiveInfo", "PackageReadEC" };
+        // Setters whose getter has another name; the others pair SetX with GetX.
+        static readonly Dictionary<string, string> GetterOf = new Dictionary<string, string> {
+            { "SetTP", "GetTouchPadState" }, { "SetCamera", "GetPowerStateForCamera" }, { "SetWLan", "GetRadioStateForWirless" },
+            { "SetBT", "GetPowerStateForBluetooth" }, { "Set3G", "GetPowerStateFor3G" } };
         const int PackageLength = 255;
 
         static readonly object gate = new object();
         static Dictionary<string, string> data;                                    // the data file
         static readonly Dictionary<string, string> setValues = new Dictionary<string, string>(); // getter name -> last set value
+        static readonly Dictionary<string, string> h2ram = new Dictionary<string, string>();     // H2RAM index -> written value
+        static string h2ramIndex = "0";
         static string lastEvent = "0";
 
         internal static void SetEvent(string code) { lock (gate) lastEvent = code; }
@@ -142,9 +148,18 @@ namespace System.Management
             else if (method != null && Setters.Contains(method))
             {
                 input = inParams != null && inParams.Has("Data") ? Convert.ToString(inParams["Data"]) : "";
-                string getter = method.StartsWith("Set") ? "Get" + method.Substring(3) : null;
-                if (getter != null && Getters.Contains(getter))
-                    lock (gate) setValues[getter] = input;
+                string getter;
+                if (!GetterOf.TryGetValue(method, out getter))
+                    getter = method.StartsWith("Set") ? "Get" + method.Substring(3) : null;
+                lock (gate)
+                {
+                    if (method == "SetH2RAMIndex")
+                        h2ramIndex = input;
+                    else if (method == "WritetH2RAM")
+                        h2ram[h2ramIndex] = input;
+                    else if (getter != null && Getters.Contains(getter))
+                        setValues[getter] = input;
+                }
                 outParams["Data1"] = "0";
                 output = "0";
             }
@@ -152,7 +167,12 @@ namespace System.Management
             {
                 string value;
                 lock (gate)
-                    setValues.TryGetValue(method, out value);
+                {
+                    if (method == "GetH2RAMData")
+                        h2ram.TryGetValue(h2ramIndex, out value);
+                    else
+                        setValues.TryGetValue(method, out value);
+                }
                 output = value ?? Number(Value(method));
                 outParams["Data"] = output;
             }

@@ -55,7 +55,7 @@ namespace System.Management
         readonly string name;
         internal PropertyData(ManagementBaseObject owner, string name) { this.owner = owner; this.name = name; }
 
-        public object Value { get { return owner[name]; } set { owner[name] = value; } }
+        public object Value { get { return owner[name]; } }
     }
 
     /// <summary>

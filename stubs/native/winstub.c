@@ -5,6 +5,7 @@
  * Strings: CharSet.Auto/Ansi arrive as UTF-8, CharSet.Unicode as UTF-16. */
 #define _GNU_SOURCE
 #include <ctype.h>
+#include <dirent.h>
 #include <dlfcn.h>
 #include <errno.h>
 #include <pthread.h>
@@ -14,7 +15,6 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
-#include <time.h>
 
 typedef uint16_t wchar16;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
@@ -136,20 +136,31 @@ int RegisterWindowMessage(const char *name)
     return i < MAX_NAMES ? 0xC000 + i : 0;
 }
 
-/* One fake window per distinct (class, title); a NULL name is kept apart from "". */
-static char *windows[MAX_NAMES];
-static int window_count;
+/* Whether a process of this name (the program stand-in's) runs; zombies do not count. */
+static int program_runs(const char *name)
+{
+    DIR *d = opendir("/proc");
+    struct dirent *e;
+    int found = 0;
+    while (d && !found && (e = readdir(d))) {
+        char path[300], comm[64], state;
+        if (!isdigit((unsigned char)e->d_name[0])) continue;
+        snprintf(path, sizeof path, "/proc/%s/stat", e->d_name);
+        FILE *f = fopen(path, "r");
+        if (!f) continue;
+        found = fscanf(f, "%*d (%63[^)]) %c", comm, &state) == 2 && !strcmp(comm, name) && state != 'Z';
+        fclose(f);
+    }
+    if (d) closedir(d);
+    return found;
+}
 
+/* The windows there are: the control center's ("ControlCenter") while cc.exe runs, and the taskbar. */
 intptr_t FindWindow(const char *cls, const char *title)
 {
-    char key[600];
-    snprintf(key, sizeof key, "%c%s\x01%c%s", cls ? 'c' : 'n', cls ? cls : "", title ? 'c' : 'n', title ? title : "");
-    pthread_mutex_lock(&lock);
-    int i;
-    for (i = 0; i < window_count && strcmp(windows[i], key); i++) {}
-    if (i == window_count && i < MAX_NAMES) windows[window_count++] = strdup(key);
-    pthread_mutex_unlock(&lock);
-    return i < MAX_NAMES ? 0x20000 + 2 * i : 0;
+    if (title && !strcmp(title, "ControlCenter") && program_runs("cc.exe")) return 0x20000;
+    if (cls && !strcmp(cls, "Shell_TrayWnd")) return 0x20002;
+    return 0;
 }
 
 typedef struct { int32_t dwData; int32_t cbData; uint32_t lpData; } COPYDATASTRUCT;
@@ -168,12 +179,6 @@ intptr_t SendMessage(int hwnd, int msg, intptr_t wParam, intptr_t lParam)
         free(line);
     } else
         say("user32: SendMessage(%d, %d, %d, %d)", hwnd, msg, (int)wParam, (int)lParam);
-    return 1;
-}
-
-int SendNotifyMessage(int hwnd, int msg, int wParam, int lParam)
-{
-    say("user32: SendNotifyMessage(%d, %d, %d, %d)", hwnd, msg, wParam, lParam);
     return 1;
 }
 
@@ -330,12 +335,6 @@ int Wow64EnableWow64FsRedirection(int enable)
     return 1;
 }
 
-void Sleep(int64_t ms)
-{
-    struct timespec t = { ms / 1000, (ms % 1000) * 1000000 };
-    if (ms > 0) nanosleep(&t, NULL);
-}
-
 int Beep(int freq, int duration)
 {
     say("kernel32: Beep(%d, %d)", freq, duration);
@@ -352,13 +351,6 @@ int GetProductID_PCI(void)
 }
 
 int GetDocking(void) { return env_int("STUB_DOCKING", 0); }  /* polled by a timer: silent */
-
-int GetCCD(void)
-{
-    int ccd = env_int("STUB_CCD", 1);
-    say("getproductdll: GetCCD() -> %d", ccd);
-    return ccd;
-}
 
 /* ---- powerlife.dll (the ordinal entry points are named through dllentry) ---- */
 
@@ -437,8 +429,6 @@ int pc_beep_Mute(int mute)
     return 1;
 }
 
-static int adu_mute;
-
 int OpenAdu(void)
 {
     say("audiocontroldll: OpenAdu()");
@@ -450,15 +440,8 @@ void CloseAdu(void)
     say("audiocontroldll: CloseAdu()");
 }
 
-int GetMute(void)
-{
-    say("audiocontroldll: GetMute() -> %d", adu_mute);
-    return adu_mute;
-}
-
 int SetMute(int state)
 {
-    adu_mute = state != 0;
     say("audiocontroldll: SetMute(%d)", state);
     return 1;
 }
