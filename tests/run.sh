@@ -53,9 +53,12 @@ run() { # $1: the machine; $2: the stand-in firmware's settings (VAR=value ...);
 }
 fresh
 run "3-zone RGB keyboard" "" -notrait machine=perkey -notrait machine=white -notrait machine=later
-run "3-zone RGB keyboard, started again" "" -trait machine=later
+# Started again in German, polling the disk every second, with a max fan mode and GPU offsets stored.
+run "3-zone RGB keyboard, started again" \
+  "LANG=de_DE.UTF-8 FIRMWARE_GetHDPollingTime=1 TRAY_STORED=EC/FanMode=1,GPU/GPUOC_Freq=100,GPU/GPUMOC_Freq=-50" \
+  -trait machine=later
 fresh
-run "per-key RGB keyboard" "FIRMWARE_KBType=3" -trait machine=perkey
+run "per-key RGB keyboard, I2C touchpad" "FIRMWARE_KBType=3 FIRMWARE_GetTP_SW=2" -trait machine=perkey
 fresh
 run "white keyboard option, no wireless adapter" "FIRMWARE_GetTP_SW=1 FIRMWARE_KBType=1 STUB_WLAN_COUNT=0" -trait machine=white
 echo "$((total - failures)) passed, $failures failed"

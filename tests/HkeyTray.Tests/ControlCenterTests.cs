@@ -67,18 +67,22 @@ namespace HkeyTray.Tests
         [Fact]
         public void ThreeZoneKeyboardCommandsSwitchBacklightAndSetSleepTime()
         {
+            tray.OpenControlCenter();
             int mark = tray.Mark();
             tray.CopyData(2, 2, 14, 0);
             tray.WaitFor(mark, "firmware: SetKBLED(" + ((0xE0u << 24) + 7) + ")");
-            // Any other value switches it on at its stored level (1 to 4, 0x3F a step).
-            tray.CopyData(2, 2, 14, 3);
-            tray.WaitFor(mark, "firmware: SetKBLED(" + ((0xF4u << 24) + 0x3F * (uint)(int)tray.Reg("LED", "KBbrightness")) + ")");
-            // Sleep time 30 s, low byte first in bytes 2 and 3.
-            tray.CopyData(2, 2, 16, 0, 30, 0);
-            tray.WaitFor(mark, "firmware: SystemControlFunction(" + ((0x18u << 24) + 30) + ")");
-            // 30: the keyboard's data back to the control center.
+            // Tray command 24 applies the keyboard's on/off state again.
+            mark = tray.Mark();
+            tray.CopyData(2, 1, 24);
+            tray.WaitFor(mark, "firmware: SetKBLED(" + ((0xE0u << 24) + 7) + ")");
+            // Sleep time 300 s, low byte first in bytes 2 and 3.
+            tray.CopyData(2, 2, 16, 0, 0x2C, 0x01);
+            tray.WaitFor(mark, "firmware: SystemControlFunction(" + ((0x18u << 24) + 300) + ")");
+            // 30: the keyboard's data back to the control center: [25] off, [28..29] the sleep time.
             tray.CopyData(2, 2, 30);
-            tray.WaitForNotice(mark, 3, 0, "00 ");
+            string[] data = tray.WaitFor(mark, " wParam=3 dwData=0 bytes=").Split('=')[4].Split(' ');
+            Assert.Equal(new[] { "00", "2C", "01" }, new[] { data[25], data[28], data[29] });
+            tray.CopyData(2, 2, 16, 0, 30, 0);
         }
 
         [Fact]
@@ -89,6 +93,7 @@ namespace HkeyTray.Tests
             array[1] = 10; array[2] = 20; array[3] = 30;
             array[19] = array[20] = array[21] = 1;
             array[25] = 1; array[26] = 4; array[27] = 1;
+            tray.OpenControlCenter();
             int mark = tray.Mark();
             tray.CopyData(3, 0, array);
             tray.WaitFor(mark, "firmware: SetKBLED(" + ((0xF0u << 24) + (30u << 16) + (10u << 8) + 20) + ")");
@@ -124,16 +129,20 @@ namespace HkeyTray.Tests
         [Fact]
         public void ProfileChangeAppliesProfileAndDefaultEntertainmentRestoresIt()
         {
+            tray.OpenControlCenter();
             int mark = tray.Mark();
-            tray.CopyData(2, 1, 7, 0);
-            WaitForReg("", "CurrentMode", "quiet");
-            Assert.True(Tray.Until(() => Global.myDevice.current_mode.Name == Mode.ModeType.quiet));
-            tray.WaitFor(mark, "powerlife: SetActivePowerPlan(2)");
-            tray.WaitFor(mark, "firmware: SetCamera(1)");
+            // Power saving: plan 1, camera off, airplane mode on; the icon follows.
+            tray.CopyData(2, 1, 7, 1);
+            WaitForReg("", "CurrentMode", "pwrsaving");
+            Assert.True(Tray.Until(() => Global.myDevice.current_mode.Name == Mode.ModeType.pwrsaving));
+            tray.WaitFor(mark, "powerlife: SetActivePowerPlan(1)");
+            tray.WaitFor(mark, "firmware: SetCamera(0)");
+            tray.WaitFor(mark, "firmware: SetWLan(0)");
             tray.WaitForNotice(mark, 2, 1, "0B 00 00 00");
+            Assert.True(Tray.Until(() => tray.IconSize == Tray.ResourceIconSize("logo_powersaving")));
             // A fixed profile keeps its stored settings; a hotkey changes them only for this session.
-            tray.Event(246);
-            Assert.Equal(1, tray.Reg("quiet", "CCD"));
+            tray.Event(247);
+            Assert.Equal(0, tray.Reg("pwrsaving", "CCD"));
             // The default entertainment profile is copied over the user's one, stored as 4.
             Registry.SetValue(Tray.Key + @"\entertainment", "KBSleepTimer", 99);
             tray.CopyData(2, 1, 7, 3);
@@ -149,6 +158,8 @@ namespace HkeyTray.Tests
         public void LiveInfoStoresFanAndBatteryFiguresWhileAsked()
         {
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\ControlCenter2.0\EC\Battery", false);
+            Registry.CurrentUser.OpenSubKey(@"Software\ControlCenter2.0\EC\Fan1", true).DeleteValue("rpm", false);
+            Registry.CurrentUser.OpenSubKey(@"Software\ControlCenter2.0\EC\Fan2", true).DeleteValue("rpm", false);
             tray.CopyData(2, 1, 12);
             try
             {
@@ -170,6 +181,7 @@ namespace HkeyTray.Tests
             // Fan 1: (50 °C, 30 %) from the EC, then (62 °C, 55 %) stored by the control center.
             Registry.SetValue(Tray.Key + @"\EC\Fan1", "T2", 62);
             Registry.SetValue(Tray.Key + @"\EC\Fan1", "D2", 55);
+            tray.OpenControlCenter();
             int mark = tray.Mark();
             tray.Console("WM_COPYDATA 4 0 79 06 00 00 01");
             // 55 % is sent as 140; the slope (55 - 30) / (62 - 50) * 2.55 * 16 = 85, high byte first.
@@ -201,6 +213,8 @@ namespace HkeyTray.Tests
             tray.CopyData(2, 2, 18, 3, 2);
             tray.WaitFor(mark, "firmware: SetKBLED(" + ((0xC0u << 24) + (2u << 8) + 0xBD) + ")");
             Assert.True(Tray.Until(() => Equals(tray.Reg(@"LED\PKB", "KBbrightness"), 3)));
+            // Each per-key change sends the current profile's keyboard sleep time again.
+            tray.WaitFor(mark, "firmware: SystemControlFunction(" + ((0x18u << 24) + 30) + ")");
             // Breath in red: its colour (B, R, G), then the effect.
             tray.CopyData(2, 2, 20, 255, 0, 0);
             tray.WaitFor(mark, "firmware: SetKBLED(" + ((0xC5u << 24) + 0xFF00) + ")");

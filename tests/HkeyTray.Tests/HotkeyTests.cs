@@ -18,6 +18,7 @@ namespace HkeyTray.Tests
         [Fact]
         public void LockKeyAndTouchpadHotkeysShowOsdAndTellControlCenter()
         {
+            tray.OpenControlCenter();
             int mark = tray.Mark();
             tray.Event(201);
             Assert.Equal("osd_caps_off", tray.Osd);
@@ -35,6 +36,7 @@ namespace HkeyTray.Tests
         [Fact]
         public void ThreeZoneBacklightHotkeysStepBrightnessAndSwitchIt()
         {
+            tray.OpenControlCenter();
             // Up stops at level 4, down steps to 3 (0xBD); both switch the backlight on.
             for (int i = 0; i < 4; i++)
             {
@@ -63,6 +65,7 @@ namespace HkeyTray.Tests
         [Fact]
         public void FanHotkeysStoreModeShowOsdAndTellControlCenter()
         {
+            tray.OpenControlCenter();
             int mark = tray.Mark();
             tray.Event(143);
             Assert.Equal(1, tray.Reg("EC", "FanMode"));
@@ -118,6 +121,12 @@ namespace HkeyTray.Tests
             int mark = tray.Mark();
             tray.Event(108);
             tray.WaitFor(mark, "program: rescan.exe");
+            tray.Event(84);
+            tray.WaitFor(mark, "program: AuxSwitch.exe");
+            tray.Event(104);
+            tray.WaitFor(mark, "program: nbc.exe START");
+            tray.Event(105);
+            tray.WaitFor(mark, "program: nbc.exe STOP");
             tray.Event(124);
             tray.WaitFor(mark, "user32: ChangeDisplaySettings(1080, 1920, 1)");
             tray.Event(124);
@@ -130,6 +139,7 @@ namespace HkeyTray.Tests
             // The boost helper for the CPU runs until its release; the GPU's waits meanwhile.
             tray.Event(111);
             Assert.True(Global.features.NBC_CPU_Running);
+            tray.WaitFor(mark, "program: nbc.exe CPU");
             tray.Event(109);
             Assert.False(Global.features.NBC_GPU_Running);
             tray.Event(80);
@@ -139,6 +149,7 @@ namespace HkeyTray.Tests
         [Fact, Trait("machine", "perkey")]
         public void PerKeyBacklightHotkeysStepBrightnessAndSwitchIt()
         {
+            tray.OpenControlCenter();
             Assert.True(Global.features.SupportPerkeydKB);
             for (int i = 0; i < 4; i++)
             {
@@ -158,6 +169,23 @@ namespace HkeyTray.Tests
             tray.WaitFor(mark, "firmware: SetKBLED(" + (0xC1u << 24) + ")");
             tray.Event(158);
             Assert.Equal("osd_backlight_on", tray.Osd);
+        }
+
+        [Fact, Trait("machine", "perkey")]
+        public void I2CTouchpadHotkeySwitchesTheTouchpadOffAndOnAgain()
+        {
+            // run.sh gives this machine an I2C touchpad; the start switched it on.
+            Assert.True(Global.features.SupportI2C_TP);
+            int mark = tray.Mark();
+            tray.Event(252);
+            tray.WaitFor(mark, "firmware: SetTP(0)");
+            Assert.Equal("osd_touchpad_off", tray.Osd);
+            Assert.Equal(0, tray.Reg("", "TouchPad"));
+            mark = tray.Mark();
+            tray.Event(252);
+            tray.WaitFor(mark, "firmware: SetTP(1)");
+            Assert.Equal("osd_touchpad_on", tray.Osd);
+            Assert.Equal(1, tray.Reg("", "TouchPad"));
         }
     }
 }

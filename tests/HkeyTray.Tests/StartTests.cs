@@ -35,8 +35,9 @@ namespace HkeyTray.Tests
             Assert.True(Global.features.Support3LedKB);
             Assert.Equal("1", tray.Reg("", "GPUSwicthStatus"));
             Assert.Equal("32", tray.Reg("", "SupportWakeUpOnLAN"));
-            // The icon shows the current profile; the menu checks the system language.
-            Assert.True(tray.OnUi(() => tray.Field<NotifyIcon>("notifyIcon1").Visible && tray.Field<NotifyIcon>("notifyIcon1").Icon != null));
+            // The icon shows the current profile (entertainment); the menu checks the system language.
+            Assert.True(tray.OnUi(() => tray.Field<NotifyIcon>("notifyIcon1").Visible));
+            Assert.Equal(Tray.ResourceIconSize("logo_entertainment"), tray.IconSize);
             Assert.Equal("en-us", tray.Reg("UI", "language"));
             Assert.True(tray.OnUi(() => tray.Field<ToolStripMenuItem>("en_us").Checked));
             Assert.False(tray.OnUi(() => tray.Field<ToolStripMenuItem>("KeyboardOptionToolStripMenuItem").Available));
@@ -48,13 +49,27 @@ namespace HkeyTray.Tests
             Assert.Equal(1, tray.Reg("", "HotkeyStatus"));
             Assert.DoesNotContain("firmware: GetBarCode() -> 0", tray.Lines());
             Assert.Equal(tray.Reg("", "CurrentMode"), Global.myDevice.current_mode.Name.ToString());
+            // The stored language (en-us) wins over the system's (run.sh starts this run in German).
             Assert.True(tray.OnUi(() => tray.Field<ToolStripMenuItem>("en_us").Checked));
+            Assert.False(tray.OnUi(() => tray.Field<ToolStripMenuItem>("de").Checked));
             Assert.True(tray.OnUi(() => tray.Field<ToolStripMenuItem>("oSDToolStripMenuItem1").Checked));
+            // GPU offsets run.sh stored before this run: core +100 MHz, memory -50 MHz.
+            Assert.Contains("nvgpu: Set_CoreOC(0, 100)", tray.Lines());
+            Assert.Contains("nvgpu: Set_MEMOC(0, -50)", tray.Lines());
+        }
+
+        [Fact, Trait("machine", "later")]
+        public void LaterRunTurnsStoredMaxFanIntoMaxQ()
+        {
+            // run.sh stored the max fan mode (1); the first run found a Max-Q GPU.
+            Assert.Equal(5, tray.Reg("EC", "FanMode"));
+            Assert.Contains("firmware: SystemControlFunction(" + ((1u << 24) + 4) + ") -> 0", tray.Lines());
         }
 
         [Fact]
         public void OsdMenuItemSwitchesTheOsdOff()
         {
+            tray.OpenControlCenter();
             tray.Click("oSDToolStripMenuItem1");
             try
             {
@@ -77,8 +92,7 @@ namespace HkeyTray.Tests
         [Fact]
         public void IconDoubleClickStartsTheControlCenterAndClosesItWhenOpen()
         {
-            tray.CopyData(2, 1, 16);
-            Assert.True(Tray.Until(() => Global.myCC_status == Global.CC_status.close));
+            tray.CloseControlCenter();
             int mark = tray.Mark();
             tray.DoubleClickIcon();
             tray.WaitFor(mark, "program: cc.exe");
@@ -89,6 +103,10 @@ namespace HkeyTray.Tests
             tray.DoubleClickIcon();
             Assert.Equal(Global.CC_status.close, Global.myCC_status);
             Assert.Empty(System.Diagnostics.Process.GetProcessesByName("cc"));
+            // With no control center, a hotkey's notice goes nowhere.
+            mark = tray.Mark();
+            tray.Event(201);
+            Assert.DoesNotContain(tray.Since(mark), l => l.Contains("WM_COPYDATA"));
         }
 
         [Fact]
@@ -125,6 +143,7 @@ namespace HkeyTray.Tests
         [Fact, Trait("machine", "white")]
         public void WhiteKeyboardLevelHotkeyShowsLevelAndTellsControlCenter()
         {
+            tray.OpenControlCenter();
             int mark = tray.Mark();
             tray.Event(138);
             // The firmware reports the level the tray set at start (5, the first run's default).

@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -22,8 +23,6 @@ namespace HkeyTray.Tests
         {
             var start = tray.Lines();
             Assert.Contains("nvgpu: Get_GPU_name() -> NVIDIA GeForce RTX 2070 with Max-Q Design", start);
-            Assert.Contains("nvgpu: Set_CoreOC(0, 0)", start);
-            Assert.Contains("nvgpu: Set_MEMOC(0, 0)", start);
             Assert.Equal(200, tray.Reg("GPU", "GPUOCMax"));
             Assert.Equal(-200, tray.Reg("GPU", "GPUOCMin"));
             Assert.Equal(500, tray.Reg("GPU", "MEMOCMax"));
@@ -34,28 +33,44 @@ namespace HkeyTray.Tests
         [Fact]
         public void SleepHidesTrayResumeReappliesAndShutdownIsAnnounced()
         {
+            tray.OpenControlCenter();
+            string posted = "user32: PostMessage(65535, " + tray.Field<int>("GarneliaMsg_HkeyTray") + ", 0, ";
+            // Before sleeping: the fan in silent mode (3), Windows' radios off.
+            Registry.SetValue(Tray.Key + @"\EC", "FanMode", 3);
+            tray.Console("RegistryValueChangeEvent 1");
             int mark = tray.Mark();
             tray.Console("Win32_PowerManagementEvent 4");
             Assert.Equal(Global._HkeyStatus.Sleep, Global.HkeyStatus);
             Assert.False(tray.OnUi(() => tray.Field<NotifyIcon>("notifyIcon1").Visible));
-            tray.WaitFor(mark, ", 0, 4)");
+            tray.WaitFor(mark, posted + "4)");
             mark = tray.Mark();
             tray.Console("Win32_PowerManagementEvent 7");
-            Assert.Equal(Global._HkeyStatus.Ready, Global.HkeyStatus);
-            Assert.True(tray.OnUi(() => tray.Field<NotifyIcon>("notifyIcon1").Visible));
-            tray.WaitFor(mark, "firmware: GetAP()");
-            tray.WaitFor(mark, "firmware: SetKBLED(");
-            tray.WaitForNotice(mark, 2, 1, "0B 00 00 00");
-            tray.WaitFor(mark, "user32: PostMessage(65535, ");
-            tray.WaitFor(mark, ", 0, 7)");
+            try
+            {
+                Assert.Equal(Global._HkeyStatus.Ready, Global.HkeyStatus);
+                Assert.True(tray.OnUi(() => tray.Field<NotifyIcon>("notifyIcon1").Visible));
+                tray.WaitFor(mark, "firmware: GetAP()");
+                tray.WaitFor(mark, "firmware: SetKBLED(");
+                tray.WaitForNotice(mark, 2, 1, "0B 00 00 00");
+                // The fan mode and the airplane LED are sent again.
+                tray.WaitFor(mark, "firmware: SystemControlFunction(" + ((1u << 24) + 3) + ")");
+                tray.WaitForNotice(mark, 2, 1, "0A 03");
+                tray.WaitForNotice(mark, 2, 1, "05 01");
+                tray.WaitFor(mark, posted + "7)");
+            }
+            finally
+            {
+                tray.Console("RegistryValueChangeEvent 0");
+            }
             mark = tray.Mark();
             tray.Console("Win32_ComputerShutdownEvent 0");
-            tray.WaitFor(mark, ", 0, 0)");
+            tray.WaitFor(mark, posted + "0)");
         }
 
         [Fact]
         public void AirplaneLedFollowsWindowsRadioState()
         {
+            tray.OpenControlCenter();
             int mark = tray.Mark();
             tray.Console("RegistryValueChangeEvent 1");
             tray.WaitFor(mark, "firmware: SystemControlFunction(" + ((26u << 24) + 1) + ")");
@@ -69,16 +84,30 @@ namespace HkeyTray.Tests
         [Fact]
         public void HeadphoneJackTellsControlCenterAndRestoresHeadphoneEffect()
         {
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\ControlCenter2.0\Audio", false);
+            tray.OpenControlCenter();
+            // The performance profile's headphone effect is game (4); the others' is direct (2).
             int mark = tray.Mark();
-            tray.Console("GarneliaMsg 0 1");
-            tray.WaitForNotice(mark, 2, 1, "0C 01 00 00");
-            Assert.Equal(Global.myDevice.current_mode.HeadPhone, tray.Reg("Audio", "HeadPhone"));
+            tray.CopyData(2, 1, 7, 2);
+            tray.WaitForNotice(mark, 2, 1, "0B 00 00 00");
+            try
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\ControlCenter2.0\Audio", false);
+                mark = tray.Mark();
+                tray.Console("GarneliaMsg 0 1");
+                tray.WaitForNotice(mark, 2, 1, "0C 01 00 00");
+                Assert.True(Tray.Until(() => Equals(4, tray.Reg("Audio", "HeadPhone"))));
+            }
+            finally
+            {
+                tray.CopyData(2, 1, 7, 4);
+                Assert.True(Tray.Until(() => Global.myDevice.current_mode.Name == Mode.ModeType.entertainment));
+            }
         }
 
         [Fact, Trait("machine", "white")]
         public void WithoutWirelessAdapterTheAirplaneHotkeyIsOffAndTheLedNotFollowed()
         {
+            tray.OpenControlCenter();
             Assert.Contains("firmware: SetAirplaneOsd(0) -> 0", tray.Lines());
             Assert.Equal("True", tray.Reg("", "Disable_Airplane"));
             int mark = tray.Mark();
@@ -86,6 +115,24 @@ namespace HkeyTray.Tests
             tray.Event(201);
             tray.WaitForNotice(mark, 2, 1, "07 00 00 00");
             Assert.DoesNotContain(tray.Since(mark), l => l.Contains("SystemControlFunction(" + ((26u << 24) + 1) + ")"));
+        }
+
+        [Fact, Trait("machine", "later")]
+        public void DiskMonitorReportsTheDrivesTemperature()
+        {
+            // run.sh polls every second here. The SMART data: power-on hours (raw 44), then the
+            // temperature, attribute 0xC2, with value and worst 100 and its first raw byte 47.
+            const string smart = "FIRMWARE_MSStorageDriver_ATAPISmartData.VendorSpecific";
+            Environment.SetEnvironmentVariable(smart, "10 00 09 32 00 63 63 2C 05 00 00 00 00 00 C2 22 00 64 64 2F 00 14 00 2B 00 00");
+            try
+            {
+                int mark = tray.Mark();
+                tray.WaitFor(mark, "firmware: ReturnHDTemp(47) -> 0", 5000);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(smart, null);
+            }
         }
     }
 }

@@ -33,6 +33,13 @@ namespace HkeyTray.Tests
                 log = Path.GetTempFileName();
                 Environment.SetEnvironmentVariable("STUBS_LOG", log);
             }
+            // DWORDs an earlier session left ("Key/Name=value,..."; run.sh's machines give them).
+            foreach (string stored in (Environment.GetEnvironmentVariable("TRAY_STORED") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] pair = stored.Split('=');
+                int slash = pair[0].LastIndexOf('/');
+                Microsoft.Win32.Registry.SetValue(Key + "\\" + pair[0].Substring(0, slash).Replace('/', '\\'), pair[0].Substring(slash + 1), int.Parse(pair[1]));
+            }
             var loaded = new ManualResetEventSlim();
             var ui = new Thread(() =>
             {
@@ -147,18 +154,41 @@ namespace HkeyTray.Tests
             return true;
         }
 
+        /// <summary>The size of the tray icon now, and of one of the tray's icons.</summary>
+        public System.Drawing.Size IconSize => OnUi(() => Field<NotifyIcon>("notifyIcon1").Icon.Size);
+
+        public static System.Drawing.Size ResourceIconSize(string name) =>
+            ((System.Drawing.Icon)typeof(Form1).Assembly.GetType("HkeyTray.Properties.Resources")
+                .GetProperty(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Size;
+
         /// <summary>
-        /// Starts the control center from the tray icon and lets it say that it is open, as it does.
+        /// Starts the control center from the tray icon and lets it say that it is open, as it does,
+        /// unless it is open already.
         /// </summary>
         public void OpenControlCenter()
         {
-            CopyData(2, 1, 16);
-            Assert.True(Until(() => Global.myCC_status == Global.CC_status.close));
+            if (Global.myCC_status == Global.CC_status.open && System.Diagnostics.Process.GetProcessesByName("cc").Length > 0)
+            {
+                return;
+            }
+            CloseControlCenter();
             int mark = Mark();
             DoubleClickIcon();
             WaitFor(mark, "program: cc.exe");
             CopyData(2, 1, 15);
             Assert.True(Until(() => Global.myCC_status == Global.CC_status.open));
+        }
+
+        /// <summary>The user closes the control center, which tells the tray so.</summary>
+        public void CloseControlCenter()
+        {
+            foreach (var cc in System.Diagnostics.Process.GetProcessesByName("cc"))
+            {
+                cc.Kill();
+                cc.WaitForExit();
+            }
+            CopyData(2, 1, 16);
+            Assert.True(Until(() => Global.myCC_status == Global.CC_status.close));
         }
 
         /// <summary>Waits for the WM_COPYDATA the tray sends the control center, bytes as printed.</summary>
