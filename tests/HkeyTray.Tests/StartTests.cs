@@ -37,7 +37,7 @@ namespace HkeyTray.Tests
             Assert.Equal("32", tray.Reg("", "SupportWakeUpOnLAN"));
             // The icon shows the current profile (entertainment); the menu checks the system language.
             Assert.True(tray.OnUi(() => tray.Field<NotifyIcon>("notifyIcon1").Visible));
-            Assert.Equal(Tray.ResourceIconSize("logo_entertainment"), tray.IconSize);
+            Assert.Equal(Tray.ResourceIconSize("logo_entertainment"), tray.IconSizeAtStart);
             Assert.Equal("en-us", tray.Reg("UI", "language"));
             Assert.True(tray.OnUi(() => tray.Field<ToolStripMenuItem>("en_us").Checked));
             Assert.False(tray.OnUi(() => tray.Field<ToolStripMenuItem>("KeyboardOptionToolStripMenuItem").Available));

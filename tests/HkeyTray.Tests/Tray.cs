@@ -25,6 +25,9 @@ namespace HkeyTray.Tests
 
         public Exception UiError { get; private set; }
 
+        /// <summary>The tray icon's size once the tray has loaded, before any test ran.</summary>
+        public System.Drawing.Size IconSizeAtStart { get; private set; }
+
         public Tray()
         {
             log = Environment.GetEnvironmentVariable("STUBS_LOG");
@@ -53,7 +56,7 @@ namespace HkeyTray.Tests
             ui.Start();
             Assert.True(loaded.Wait(120000), "the tray did not load");
             Assert.Null(UiError);
-            OnUi(() => { });
+            IconSizeAtStart = IconSize;
         }
 
         public void Dispose()
