@@ -157,9 +157,10 @@ namespace HkeyTray.Tests
             return true;
         }
 
-        /// <summary>The size of the tray icon now, and of one of the tray's icons.</summary>
+        /// <summary>The size of the tray icon now.</summary>
         public System.Drawing.Size IconSize => OnUi(() => Field<NotifyIcon>("notifyIcon1").Icon.Size);
 
+        /// <summary>The size of one of the tray's icons (Properties.Resources), by name.</summary>
         public static System.Drawing.Size ResourceIconSize(string name) =>
             ((System.Drawing.Icon)typeof(Form1).Assembly.GetType("HkeyTray.Properties.Resources")
                 .GetProperty(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Size;
