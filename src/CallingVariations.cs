@@ -86,19 +86,19 @@ namespace HkeyTray
         public static extern int SetVolume(int volume);
 
         [DllImport("kernel32.dll")]
-        public static extern void Sleep(Int64 dwMilliseconds);
+        public static extern void Sleep(UInt32 dwMilliseconds);
 
         [DllImport("kernel32")]
-        public static extern Int32 GetModuleHandle(string lpModuleName);
+        public static extern IntPtr GetModuleHandle(string lpModuleName);
 
         [DllImport("User32")]
-        public static extern Int64 GetDesktopWindow();
+        public static extern IntPtr GetDesktopWindow();
 
         [DllImport("user32")]
-        public static extern Int64 SetForegroundWindow(Int64 hWnd);
+        public static extern bool SetForegroundWindow(IntPtr hWnd);
 
         [DllImport("user32")]
-        public static extern Int64 GetForegroundWindow();
+        public static extern IntPtr GetForegroundWindow();
 
         [DllImport("user32.dll")]
         public static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
@@ -210,7 +210,7 @@ namespace HkeyTray
         /// </summary>
         [DllImport("user32", EntryPoint = "mouse_event", CharSet = CharSet.Ansi,
         ExactSpelling = true, SetLastError = true)]
-        public static extern void mouse_event(Int64 dwFlags, Int64 dx, Int64 dy, Int64 cButtons, Int64 dwExtraInfo);
+        public static extern void mouse_event(UInt32 dwFlags, Int32 dx, Int32 dy, UInt32 cButtons, UIntPtr dwExtraInfo);
 
         [DllImport("ecview.dll", EntryPoint = "#16")]
         public static extern void SetP18Mute(int a);

@@ -58,11 +58,7 @@ namespace HkeyTray
 
         private OsdForm osd = new OsdForm();
 
-        private uint cc_WParam;
-
         private uint cc_LParam;
-
-        private int cc_dwData;
 
         private CallingVariations.NtPowerInformation SYSData;
 
@@ -412,7 +408,7 @@ namespace HkeyTray
                             {
                                 Process process3 = Process.GetProcessById(processesByName[i].Id);
                                 process3.CloseMainWindow();
-                                process3.WaitForExit();
+                                process3.WaitForExit(3000);
                             }
                             Global.myCC_status = Global.CC_status.close;
                         }
@@ -420,6 +416,7 @@ namespace HkeyTray
                         {
                             Global.myCC_status = Global.CC_status.loading;
                             RunEXE("cc.exe", "3");
+                            CheckCCStatus.Start();
                         }
                         break;
                     case 132:
@@ -756,7 +753,7 @@ namespace HkeyTray
                             {
                                 Process process10 = Process.GetProcessById(processesByName3[i].Id);
                                 process10.CloseMainWindow();
-                                process10.WaitForExit();
+                                process10.WaitForExit(3000);
                             }
                             Global.myCC_status = Global.CC_status.close;
                             CheckCCStatus.Stop();
@@ -1003,7 +1000,7 @@ namespace HkeyTray
         protected override void WndProc(ref Message m)
         {
             _ = m.Msg;
-            if (m.Msg == GarneliaJackEvent && Global.HkeyStatus != Global._HkeyStatus.Resume)
+            if (GarneliaJackEvent != 0 && m.Msg == GarneliaJackEvent && Global.HkeyStatus != Global._HkeyStatus.Resume)
             {
                 byte[] ByteArray = new byte[4];
                 ByteArray[0] = 12;
@@ -1022,15 +1019,17 @@ namespace HkeyTray
             {
                 try
                 {
-                    cc_WParam = (uint)m.WParam.ToInt32();
+                    uint wParam = (uint)m.WParam.ToInt32();
                     COPYDATASTRUCT structure = default(COPYDATASTRUCT);
                     Type type = structure.GetType();
                     structure = (COPYDATASTRUCT)m.GetLParam(type);
-                    cc_dwData = structure.dwData;
+                    int dwData = structure.dwData;
                     byte[] array = new byte[structure.cbData];
                     RtlMoveMemory(array, structure.lpData, structure.cbData);
-                    Thread thread = new Thread(ExecMessageCommand);
-                    thread.Start(array);
+                    // Each message's wParam and dwData go with its own thread, so that the next
+                    // message cannot change them before this one is handled.
+                    Thread thread = new Thread(() => ExecMessageCommand(array, wParam, dwData));
+                    thread.Start();
                 }
                 catch
                 {
@@ -1039,25 +1038,25 @@ namespace HkeyTray
             base.WndProc(ref m);
         }
 
-        public void ExecMessageCommand(object a)
+        public void ExecMessageCommand(object a, uint wParam, int dwData)
         {
             byte[] array = (byte[])a;
-            if (cc_WParam == 1)
+            if (wParam == 1)
             {
                 MessageBox.Show(Encoding.Unicode.GetString(array));
             }
-            else if (cc_WParam == 2)
+            else if (wParam == 2)
             {
-                ExecControlCenter(array);
+                ExecControlCenter(array, dwData);
             }
-            else if (cc_WParam == 3)
+            else if (wParam == 3)
             {
                 Global.myDevice.myLedKB.ArrayToData(array);
                 Global.myDevice.myLedKB.WrirteReg();
                 Global.myDevice.myLedKB.SetKB_Mode();
                 Global.myDevice.myLedKB.SetLEDKBOnOff();
             }
-            else if (cc_WParam == 4)
+            else if (wParam == 4)
             {
                 if (array.Length == 1)
                 {
@@ -1070,7 +1069,7 @@ namespace HkeyTray
             }
         }
 
-        public void ExecControlCenter(object a)
+        public void ExecControlCenter(object a, int dwData)
         {
             byte[] ByteArray_ToCC = new byte[4];
             byte[] BAT_Data = (byte[])a;
@@ -1080,7 +1079,7 @@ namespace HkeyTray
             }
             Invoke(new MethodInvoker(delegate
             {
-                if (cc_dwData == 1)
+                if (dwData == 1)
                 {
                     switch (BAT_Data[0])
                     {
@@ -1166,7 +1165,7 @@ namespace HkeyTray
                 }
                 else
                 {
-                    if (cc_dwData != 2)
+                    if (dwData != 2)
                     {
                         return;
                     }
@@ -1566,10 +1565,10 @@ namespace HkeyTray
                 {
                     Process process = Process.GetProcessById(processesByName[i].Id);
                     process.CloseMainWindow();
-                    process.WaitForExit();
-                    Global.myCC_status = Global.CC_status.close;
+                    process.WaitForExit(3000);
                     break;
                 }
+                Global.myCC_status = Global.CC_status.close;
             }
             else if (Global.myCC_status == Global.CC_status.close)
             {
@@ -1660,7 +1659,7 @@ namespace HkeyTray
             {
                 Process processById = Process.GetProcessById(process.Id);
                 processById.CloseMainWindow();
-                processById.WaitForExit();
+                processById.WaitForExit(3000);
             }
             Thread.Sleep(2000);
             RunEXE("cc.exe", "");
@@ -1729,6 +1728,7 @@ namespace HkeyTray
             {
                 Global.features.CheckCPU_GPU_OC();
             }
+            serviceController.Close();
         }
 
         private void KeyboardOptionToolStripMenuItem_Click(object sender, EventArgs e)
@@ -1745,7 +1745,7 @@ namespace HkeyTray
                 {
                     Process processById = Process.GetProcessById(process.Id);
                     processById.CloseMainWindow();
-                    processById.WaitForExit();
+                    processById.WaitForExit(3000);
                 }
                 Global.myCC_status = Global.CC_status.close;
                 CheckCCStatus.Stop();

@@ -1,7 +1,8 @@
 /* Stand-in for every program HkeyTray starts (cc.exe, nbc.exe, rescan.exe, stkey.exe, QueryKB.exe,
  * ...), used only when it runs under Mono on Linux: the build copies this one binary under each
  * name. It prints "program: <its name> <args>" (also appended to $STUBS_LOG) and exits 0; as cc.exe
- * (the control center) it stays open until SIGTERM (Process.CloseMainWindow) or SIGINT. */
+ * (the control center) it stays open until SIGTERM (Process.CloseMainWindow) or SIGINT; with
+ * STUB_CC_IGNORES_CLOSE set it ignores SIGTERM, as a control center that does not close. */
 #include <signal.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -27,7 +28,8 @@ int main(int argc, char **argv)
         sigset_t set;
         int sig;
         sigemptyset(&set);
-        sigaddset(&set, SIGTERM);
+        if (getenv("STUB_CC_IGNORES_CLOSE")) signal(SIGTERM, SIG_IGN);
+        else sigaddset(&set, SIGTERM);
         sigaddset(&set, SIGINT);
         sigprocmask(SIG_BLOCK, &set, NULL);
         sigwait(&set, &sig);

@@ -144,6 +144,23 @@ namespace HkeyTray.Tests
             Assert.False(Global.features.NBC_GPU_Running);
             tray.Event(80);
             Assert.False(Global.features.NBC_CPU_Running);
+            // The control center toggle starts it, and closes it even when it ignores the request.
+            tray.CloseControlCenter();
+            System.Environment.SetEnvironmentVariable("STUB_CC_IGNORES_CLOSE", "1");
+            try
+            {
+                tray.Event(131);
+                tray.WaitFor(mark, "program: cc.exe 3");
+                tray.CopyData(2, 1, 15);
+                Assert.True(Tray.Until(() => Global.myCC_status == Global.CC_status.open));
+                Assert.True(System.Threading.Tasks.Task.Run(() => tray.Event(131)).Wait(10000), "the tray hangs");
+                Assert.Equal(Global.CC_status.close, Global.myCC_status);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("STUB_CC_IGNORES_CLOSE", null);
+                tray.CloseControlCenter();
+            }
         }
 
         [Fact, Trait("machine", "perkey")]

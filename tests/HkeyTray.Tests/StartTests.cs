@@ -103,6 +103,11 @@ namespace HkeyTray.Tests
             tray.DoubleClickIcon();
             Assert.Equal(Global.CC_status.close, Global.myCC_status);
             Assert.Empty(System.Diagnostics.Process.GetProcessesByName("cc"));
+            // Said to be open, but gone since: a double-click finds it closed.
+            tray.CopyData(2, 1, 15);
+            Assert.True(Tray.Until(() => Global.myCC_status == Global.CC_status.open));
+            tray.DoubleClickIcon();
+            Assert.Equal(Global.CC_status.close, Global.myCC_status);
             // With no control center, a hotkey's notice goes nowhere.
             mark = tray.Mark();
             tray.Event(201);
