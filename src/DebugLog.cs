@@ -9,10 +9,12 @@ namespace HkeyTray
         /// </summary>
         public static void WriteDbgLog2Outlog(string log)
         {
-            EventLog eventLog = new EventLog();
-            eventLog.Source = "PowerBIOSServer_Out";
-            eventLog.Log = "OutLog";
-            eventLog.WriteEntry(log);
+            using (EventLog eventLog = new EventLog())
+            {
+                eventLog.Source = "PowerBIOSServer_Out";
+                eventLog.Log = "OutLog";
+                eventLog.WriteEntry(log);
+            }
         }
     }
 }

@@ -276,6 +276,10 @@ namespace HkeyTray
             rk3 = Registry.CurrentUser.CreateSubKey(regkey);
             rk3.SetValue("rpm", Fan3.rpm, RegistryValueKind.DWord);
             rk3.SetValue("duty", Fan3.duty, RegistryValueKind.DWord);
+            rk.Close();
+            rk1.Close();
+            rk2.Close();
+            rk3.Close();
         }
 
         public void SetCustomFan()
@@ -471,20 +475,23 @@ namespace HkeyTray
             _Fan3.R34 = (int)Math.Round((double)(Fan3.D4 - Fan3.D3) / (double)(Fan3.T4 - Fan3.T3) * 2.55 * 16.0, 0);
 
             string regkey = "Software\\ControlCenter2.0\\EC\\";
-            Registry.CurrentUser.CreateSubKey(regkey);
+            Registry.CurrentUser.CreateSubKey(regkey).Close();
             RegistryKey rk;
             rk = Registry.CurrentUser.CreateSubKey(regkey + "Fan1");
             rk.SetValue("R12", _Fan1.R12, RegistryValueKind.DWord);
             rk.SetValue("R23", _Fan1.R23, RegistryValueKind.DWord);
             rk.SetValue("R34", _Fan1.R34, RegistryValueKind.DWord);
+            rk.Close();
             rk = Registry.CurrentUser.CreateSubKey(regkey + "Fan2");
             rk.SetValue("R12", _Fan2.R12, RegistryValueKind.DWord);
             rk.SetValue("R23", _Fan2.R23, RegistryValueKind.DWord);
             rk.SetValue("R34", _Fan2.R34, RegistryValueKind.DWord);
+            rk.Close();
             rk = Registry.CurrentUser.CreateSubKey(regkey + "Fan3");
             rk.SetValue("R12", _Fan3.R12, RegistryValueKind.DWord);
             rk.SetValue("R23", _Fan3.R23, RegistryValueKind.DWord);
             rk.SetValue("R34", _Fan3.R34, RegistryValueKind.DWord);
+            rk.Close();
 
             // Each slope is stored high byte first, with the low byte at the odd offset: Fan1 at
             // 14–19, Fan2 at 20–25, Fan3 at 26–31. A negative slope lands as its 16-bit two's

@@ -68,6 +68,7 @@ namespace HkeyTray
             rk1.SetValue("GPUOC2_Freq", 0, RegistryValueKind.DWord);
             rk1.SetValue("GPUMOC_Freq", 0, RegistryValueKind.DWord);
             rk1.SetValue("GPUMOC2_Freq", 0, RegistryValueKind.DWord);
+            rk1.Close();
             Registry.SetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\UI\", "Support_Page_SystemMonitor", 1);
         }
 

@@ -125,7 +125,7 @@ namespace HkeyTray
                         // below.
                         string hardwareIDS=GetStringPropertyForDevice(info, devdata, 1);
                         //HDAUDIO\FUNC_01&VEN_10EC&DEV_0255&SUBSYS_144650E2&REV_1001
-                        if (hardwareIDS.Contains("HDAUDIO"))
+                        if (hardwareIDS != null && hardwareIDS.Contains("HDAUDIO"))
                         {
                             int devStatus = 0;
                             int problemNumber = 0;
@@ -152,15 +152,18 @@ namespace HkeyTray
             catch
             {
             }
-
-            // found is set only after an HD audio device was seen. Here 0 means none was found or
-            // its vendor was unknown, and 2 means its status could not be read.
-            if (found)
+            finally
             {
                 if (info != IntPtr.Zero)
                 {
                     SetupDiDestroyDeviceInfoList(info);
                 }
+            }
+
+            // found is set only after an HD audio device was seen. Here 0 means none was found or
+            // its vendor was unknown, and 2 means its status could not be read.
+            if (found)
+            {
                 return rtkFlags;
             }
             return 0;
@@ -194,12 +197,6 @@ namespace HkeyTray
                 needed = 0;
                 SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out proptype, buffer, bufferSize, ref needed);
 
-                // needed is the byte count the call reports. The decoded ID list keeps its
-                // embedded null separators, which Contains tolerates.
-                byte[] bytes = new byte[needed];
-
-                Marshal.Copy(buffer, bytes, 0, (int)needed);
-
                 int lastError = Marshal.GetLastWin32Error();
 
                 // This error means the device has no usable value for the property, reported as
@@ -208,7 +205,14 @@ namespace HkeyTray
                 {
                     return null;
                 }
+                // A list longer than the buffer fails here, before anything is copied.
                 CheckError("SetupDiGetDeviceProperty", lastError);
+
+                // needed is the byte count the call reports. The decoded ID list keeps its
+                // embedded null separators, which Contains tolerates.
+                byte[] bytes = new byte[needed];
+
+                Marshal.Copy(buffer, bytes, 0, (int)needed);
 
                 return Encoding.Unicode.GetString(bytes);
             }

@@ -136,6 +136,7 @@ namespace HkeyTray
                 string modesRegPath = "Software\\ControlCenter2.0\\" + this.Name.ToString();
                 RegistryKey rkmodes = Registry.CurrentUser.CreateSubKey(modesRegPath);
                 rkmodes.SetValue("AirplaneMode", (int)value, RegistryValueKind.DWord);
+                rkmodes.Close();
             }
         }
         public int CCD
@@ -152,6 +153,7 @@ namespace HkeyTray
                 string modesRegPath = "Software\\ControlCenter2.0\\" + this.Name.ToString();
                 RegistryKey rkmodes = Registry.CurrentUser.CreateSubKey(modesRegPath);
                 rkmodes.SetValue("CCD", (int)value, RegistryValueKind.DWord);
+                rkmodes.Close();
             }
         }
         public int HeadPhone
@@ -168,6 +170,7 @@ namespace HkeyTray
                 string modesRegPath = "Software\\ControlCenter2.0\\" + this.Name.ToString();
                 RegistryKey rkmodes = Registry.CurrentUser.CreateSubKey(modesRegPath);
                 rkmodes.SetValue("HeadPhone", (int)value, RegistryValueKind.DWord);
+                rkmodes.Close();
             }
         }
         public int KB_Sleep_time
@@ -184,6 +187,7 @@ namespace HkeyTray
                 string modesRegPath = "Software\\ControlCenter2.0\\" + this.Name.ToString();
                 RegistryKey rkmodes = Registry.CurrentUser.CreateSubKey(modesRegPath);
                 rkmodes.SetValue("KBSleepTimer", (int)value, RegistryValueKind.DWord);
+                rkmodes.Close();
             }
         }
         public PowerConverationMode PowerConveration { get => _PowerConveration; set => _PowerConveration = value; }
@@ -211,6 +215,7 @@ namespace HkeyTray
                 rkmodes.SetValue("PowerConveration", Global.features.DefaultPowerConverationMode, RegistryValueKind.DWord);
             else
                 rkmodes.SetValue("PowerConveration", PowerConveration, RegistryValueKind.DWord);
+            rkmodes.Close();
         }
 
         /// <summary>

@@ -24,8 +24,6 @@ namespace HkeyTray
         ManagementEventWatcher watcher;
         ManagementEventWatcher sleepWatcher;
         ManagementEventWatcher shutdwonWatcher;
-        ManagementBaseObject outParams;
-        ManagementBaseObject inParams;
         string arg1;
         int result;
         byte[] numbers;
@@ -63,7 +61,7 @@ namespace HkeyTray
         {
             try
             {
-                outParams = classInstance.InvokeMethod("GetEvent", null, null);
+                ManagementBaseObject outParams = classInstance.InvokeMethod("GetEvent", null, null);
                 String MethodResult = outParams["Data"].ToString();
 
                 OnRaiseCustomEvent(new CustomEventArgs(MethodResult));
@@ -285,7 +283,7 @@ namespace HkeyTray
                     CmdMethod = "BiosSpecialFeature";
                     break;
             }
-            outParams = classInstance.InvokeMethod(CmdMethod, null, null);
+            ManagementBaseObject outParams = classInstance.InvokeMethod(CmdMethod, null, null);
             String MethodResult = outParams["Data"].ToString();
             int r = 0;
             try
@@ -794,7 +792,7 @@ namespace HkeyTray
                         CmdMethod = "PackageReadEC";
                         break;
                 }
-                outParams = classInstance.InvokeMethod(CmdMethod, null, null);
+                ManagementBaseObject outParams = classInstance.InvokeMethod(CmdMethod, null, null);
                 object MethodResult1 = outParams["Data"];
                 byte[] numbers = new byte[255];
                 numbers = (byte[])((ManagementBaseObject)outParams["Data"]).GetPropertyValue("bytes");
@@ -825,9 +823,9 @@ namespace HkeyTray
                 }
                 Registry.SetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\wmi", key, Byte);
 
-                inParams = classInstance.GetMethodParameters(CmdMethod);
+                ManagementBaseObject inParams = classInstance.GetMethodParameters(CmdMethod);
                 inParams["Bytes"] = Byte;
-                outParams = classInstance.InvokeMethod(CmdMethod, inParams, null);
+                ManagementBaseObject outParams = classInstance.InvokeMethod(CmdMethod, inParams, null);
                 // The 16-bit result is widened to int. -1 is also the error value, so a firmware
                 // return of -1 cannot be told apart from a failure.
                 return System.Convert.ToInt16(outParams["Data"]);
@@ -959,10 +957,10 @@ namespace HkeyTray
         public void SetH2RAM(uint Index, uint Data, uint Mask)
         {
             uint OldValue = 0;
-            inParams = classInstance.GetMethodParameters("SetH2RAMIndex");
+            ManagementBaseObject inParams = classInstance.GetMethodParameters("SetH2RAMIndex");
             inParams["Data"] = Index;
             classInstance.InvokeMethod("SetH2RAMIndex", inParams, null);
-            outParams = classInstance.InvokeMethod("GetH2RAMData", null, null);
+            ManagementBaseObject outParams = classInstance.InvokeMethod("GetH2RAMData", null, null);
 
             // If the read-back is not a valid uint, the method returns without writing, so the
             // cell is left as it was.

@@ -57,7 +57,7 @@ namespace HkeyTray
             string path = "Software\\ControlCenter2.0\\LED\\PKB";
             // CreateSubKey also creates the LED parent key. With the key present, ReadReg gets the
             // field's value as its default instead of null.
-            Registry.CurrentUser.CreateSubKey(path);
+            Registry.CurrentUser.CreateSubKey(path).Close();
 
             // The saved value is read first so the next call pushes it to the firmware and writes
             // it back.

@@ -507,7 +507,8 @@ uint32_t WlanCloseHandle(void *handle, void *reserved)
     return 0;
 }
 
-/* ---- setupapi.dll: one HD audio device. SetLastError=true reads errno, so each call sets it
+/* ---- setupapi.dll: two audio-class devices, the first without a hardware ID (devInst 2), then
+   one HD audio device (devInst 1). SetLastError=true reads errno, so each call sets it
    last (after printing, which may touch errno). ---- */
 
 typedef struct { uint32_t cbSize; uint8_t classGuid[16]; uint32_t devInst; void *reserved; } SP_DEVINFO_DATA;
@@ -530,11 +531,11 @@ void *SetupDiGetClassDevsW(const void *classGuid, const wchar16 *enumerator, voi
 
 int SetupDiEnumDeviceInfo(void *set, uint32_t index, SP_DEVINFO_DATA *data)
 {
-    int ok = set && data && index == 0;
+    int ok = set && data && index < 2;
     if (ok) {
         data->cbSize = sizeof *data;
         memcpy(data->classGuid, media_class, 16);
-        data->devInst = 1;
+        data->devInst = index == 0 ? 2 : 1;
         data->reserved = NULL;
     }
     say("setupapi: SetupDiEnumDeviceInfo(%u) -> %d", index, ok);
@@ -550,7 +551,7 @@ int SetupDiGetDeviceRegistryPropertyW(void *set, SP_DEVINFO_DATA *data, uint32_t
     snprintf(id, sizeof id, "HDAUDIO\\FUNC_01&VEN_%s&DEV_0255&SUBSYS_00000000&REV_1000",
              getenv("STUB_AUDIO_VENDOR") && *getenv("STUB_AUDIO_VENDOR") ? getenv("STUB_AUDIO_VENDOR") : "10EC");
     int err = 0;
-    if (!set || !data || property != 1) {  /* only SPDRP_HARDWAREID */
+    if (!set || !data || property != 1 || data->devInst != 1) {  /* only SPDRP_HARDWAREID, of devInst 1 */
         err = 13;  /* ERROR_INVALID_DATA */
     } else {
         int n = to_w(id, w, 127);

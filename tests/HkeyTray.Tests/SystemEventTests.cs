@@ -84,6 +84,10 @@ namespace HkeyTray.Tests
         [Fact]
         public void HeadphoneJackTellsControlCenterAndRestoresHeadphoneEffect()
         {
+            // At start the audio panel of the HD audio codec (Realtek) was found past an audio device
+            // without a hardware ID, and the device list was released.
+            Assert.Contains("program: RAVCpl64.exe", tray.Lines());
+            Assert.Contains("setupapi: SetupDiDestroyDeviceInfoList()", tray.Lines());
             tray.OpenControlCenter();
             // The performance profile's headphone effect is game (4); the others' is direct (2).
             int mark = tray.Mark();
