@@ -100,7 +100,7 @@ namespace HkeyTray.Tests
             System.Threading.Tasks.Parallel.Invoke(() => tray.CopyData(3, 0, array),
                 () => tray.Console("WM_COPYDATA 4 0 46"), () => tray.Console("WM_COPYDATA 4 0 22 01 00 00 00"));
             tray.WaitFor(mark, "firmware: SetKBLED(" + ((0xF0u << 24) + (30u << 16) + (10u << 8) + 20) + ")");
-            Assert.True(Tray.Until(() => Equals("10_20_30", tray.Reg("LED", "KbLeft"))));
+            Assert.Equal("10_20_30", tray.Reg("LED", "KbLeft"));
             tray.WaitFor(mark, "firmware: GetAP() -> 16400");
             tray.WaitForNotice(mark, 2, 70, "10 40 00 00");
             tray.WaitFor(mark, "firmware: SetCamera(1)");
