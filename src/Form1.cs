@@ -244,21 +244,21 @@ namespace HkeyTray
                         break;
                     case 103:
                         {
-                            Process[] processesByName = Process.GetProcessesByName("nbc");
-                            foreach (Process process in processesByName)
+                            Process[] nbcProcesses = Process.GetProcessesByName("nbc");
+                            foreach (Process process in nbcProcesses)
                             {
-                                Process processById = Process.GetProcessById(process.Id);
+                                Process nbcProcess = Process.GetProcessById(process.Id);
                                 try
                                 {
-                                    processById.Kill();
+                                    nbcProcess.Kill();
                                 }
                                 catch
                                 {
-                                    processById.Kill();
+                                    nbcProcess.Kill();
                                 }
                             }
                             RunEXE("NBC1.exe", "0");
-                            Process process2 = new Process
+                            Process nbcStop = new Process
                             {
                                 StartInfo =
                                 {
@@ -268,8 +268,8 @@ namespace HkeyTray
                                     UseShellExecute = false
                                 }
                             };
-                            process2.Start();
-                            process2.Close();
+                            nbcStop.Start();
+                            nbcStop.Close();
                             break;
                         }
                     case 104:
@@ -337,27 +337,27 @@ namespace HkeyTray
                             {
                                 break;
                             }
-                            string text4 = Convert.ToString(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\ComboKey\\", "KbEnable", "0"));
-                            string text5 = Convert.ToString(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\ComboKey\\", "MouseEnable", "0"));
-                            int num = 0;
-                            if (text4 == "1" || text5 == "1")
+                            string kbEnable = Convert.ToString(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\ComboKey\\", "KbEnable", "0"));
+                            string mouseEnable = Convert.ToString(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\ComboKey\\", "MouseEnable", "0"));
+                            int comboKeyState = 0;
+                            if (kbEnable == "1" || mouseEnable == "1")
                             {
                                 Microsoft.Win32.Registry.SetValue("HKEY_CURRENT_USER\\Software\\ComboKey", "KbEnable", "0");
                                 Microsoft.Win32.Registry.SetValue("HKEY_CURRENT_USER\\Software\\ComboKey", "MouseEnable", "0");
-                                num = 0;
+                                comboKeyState = 0;
                             }
                             else
                             {
                                 Microsoft.Win32.Registry.SetValue("HKEY_CURRENT_USER\\Software\\ComboKey", "KbEnable", "1");
                                 Microsoft.Win32.Registry.SetValue("HKEY_CURRENT_USER\\Software\\ComboKey", "MouseEnable", "1");
-                                num = 1;
+                                comboKeyState = 1;
                             }
                             Thread.Sleep(300);
                             try
                             {
                                 Invoke(new MethodInvoker(delegate
                                 {
-                                    if (num == 0)
+                                    if (comboKeyState == 0)
                                     {
                                         osd.ShowOsd(OsdForm.OsdImage.osd_combo_off);
                                     }
@@ -367,23 +367,23 @@ namespace HkeyTray
                                     }
                                 }));
                                 array[0] = 6;
-                                array[1] = (byte)num;
+                                array[1] = (byte)comboKeyState;
                                 Global.features.SendMessageToCC(2, 1, array);
-                                string text6 = Application.StartupPath + "\\stkey.exe";
-                                if (File.Exists(text6))
+                                string stkeyPath = Application.StartupPath + "\\stkey.exe";
+                                if (File.Exists(stkeyPath))
                                 {
-                                    Process process6 = new Process
+                                    Process stkey = new Process
                                     {
                                         StartInfo =
                                         {
-                                            FileName = text6,
-                                            Arguments = num.ToString(),
+                                            FileName = stkeyPath,
+                                            Arguments = comboKeyState.ToString(),
                                             CreateNoWindow = true,
                                             UseShellExecute = false
                                         }
                                     };
-                                    process6.Start();
-                                    process6.Close();
+                                    stkey.Start();
+                                    stkey.Close();
                                 }
                             }
                             catch
@@ -403,12 +403,12 @@ namespace HkeyTray
                         if (Global.myCC_status == Global.CC_status.open)
                         {
                             Global.myCC_status = Global.CC_status.loading;
-                            Process[] processesByName = Process.GetProcessesByName("CC");
-                            for (int i = 0; i < processesByName.Length; i++)
+                            Process[] ccProcesses = Process.GetProcessesByName("CC");
+                            for (int i = 0; i < ccProcesses.Length; i++)
                             {
-                                Process process3 = Process.GetProcessById(processesByName[i].Id);
-                                process3.CloseMainWindow();
-                                process3.WaitForExit(3000);
+                                Process cc = Process.GetProcessById(ccProcesses[i].Id);
+                                cc.CloseMainWindow();
+                                cc.WaitForExit(3000);
                             }
                             Global.myCC_status = Global.CC_status.close;
                         }
@@ -422,7 +422,7 @@ namespace HkeyTray
                     case 132:
                         if (Global.features.OSVersion == "Win7")
                         {
-                            Process process4 = new Process
+                            Process backup = new Process
                             {
                                 StartInfo =
                                 {
@@ -433,12 +433,12 @@ namespace HkeyTray
                                     RedirectStandardError = true
                                 }
                             };
-                            process4.Start();
-                            process4.Close();
+                            backup.Start();
+                            backup.Close();
                         }
                         else if (Global.features.OSVersion == "Win8")
                         {
-                            Process process5 = new Process
+                            Process recovery = new Process
                             {
                                 StartInfo =
                                 {
@@ -446,8 +446,8 @@ namespace HkeyTray
                                     Arguments = "/name Microsoft.Recovery"
                                 }
                             };
-                            process5.Start();
-                            process5.Close();
+                            recovery.Start();
+                            recovery.Close();
                         }
                         break;
                     case 135:
@@ -462,8 +462,8 @@ namespace HkeyTray
                     case 138:
                         if (Global.features.SupportOptionWhiteKB)
                         {
-                            int num10 = Convert.ToInt16(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\ControlCenter2.0\\LED", "KBType", 0));
-                            if (num10 == 1)
+                            int kbType = Convert.ToInt16(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\ControlCenter2.0\\LED", "KBType", 0));
+                            if (kbType == 1)
                             {
                                 Global.features.Support6WhKb = true;
                             }
@@ -508,7 +508,7 @@ namespace HkeyTray
                         break;
                     case 148:
                         {
-                            Process process8 = new Process
+                            Process displaySwitch = new Process
                             {
                                 StartInfo =
                                 {
@@ -517,15 +517,15 @@ namespace HkeyTray
                                     UseShellExecute = false
                                 }
                             };
-                            process8.Start();
-                            process8.Close();
+                            displaySwitch.Start();
+                            displaySwitch.Close();
                             Process[] processes = Process.GetProcesses();
                             for (int i = 0; i < processes.Length; i++)
                             {
-                                Process process9 = processes[i];
-                                if (process9.ProcessName == "DisplaySwitch")
+                                Process process = processes[i];
+                                if (process.ProcessName == "DisplaySwitch")
                                 {
-                                    SetForegroundWindow(process9.MainWindowHandle);
+                                    SetForegroundWindow(process.MainWindowHandle);
                                     break;
                                 }
                             }
@@ -748,12 +748,12 @@ namespace HkeyTray
                         if (Global.myCC_status == Global.CC_status.open)
                         {
                             Global.myCC_status = Global.CC_status.loading;
-                            Process[] processesByName3 = Process.GetProcessesByName("CC");
-                            for (int i = 0; i < processesByName3.Length; i++)
+                            Process[] ccProcesses = Process.GetProcessesByName("CC");
+                            for (int i = 0; i < ccProcesses.Length; i++)
                             {
-                                Process process10 = Process.GetProcessById(processesByName3[i].Id);
-                                process10.CloseMainWindow();
-                                process10.WaitForExit(3000);
+                                Process cc = Process.GetProcessById(ccProcesses[i].Id);
+                                cc.CloseMainWindow();
+                                cc.WaitForExit(3000);
                             }
                             Global.myCC_status = Global.CC_status.close;
                             CheckCCStatus.Stop();
@@ -857,7 +857,7 @@ namespace HkeyTray
             }
             OnInit();
             OnStart();
-            for (IntPtr intPtr = IntPtr.Zero; intPtr == IntPtr.Zero; intPtr = FindWindow("Shell_TrayWnd", null))
+            for (IntPtr trayWindow = IntPtr.Zero; trayWindow == IntPtr.Zero; trayWindow = FindWindow("Shell_TrayWnd", null))
             {
                 Console.WriteLine("Desktop not ready");
                 Thread.Sleep(100);
@@ -999,7 +999,6 @@ namespace HkeyTray
 
         protected override void WndProc(ref Message m)
         {
-            _ = m.Msg;
             if (GarneliaJackEvent != 0 && m.Msg == GarneliaJackEvent && Global.HkeyStatus != Global._HkeyStatus.Resume)
             {
                 byte[] ByteArray = new byte[4];
@@ -1142,8 +1141,8 @@ namespace HkeyTray
                             break;
                         case 17:
                             {
-                                int num10 = (BAT_Data[2] << 8) + BAT_Data[1];
-                                Global.features.SetMemoryVoltage(num10);
+                                int voltage = (BAT_Data[2] << 8) + BAT_Data[1];
+                                Global.features.SetMemoryVoltage(voltage);
                                 break;
                             }
                         case 22:
@@ -1320,15 +1319,15 @@ namespace HkeyTray
 
         private void ExecWMIRead(object a)
         {
-            int num = Convert.ToInt32(a);
-            switch (num)
+            int command = Convert.ToInt32(a);
+            switch (command)
             {
                 case 13:
                 case 12:
-                    Global.wmi.GetWMIPackage(Convert.ToInt32(a), Convert.ToString(a));
+                    Global.wmi.GetWMIPackage(command, Convert.ToString(a));
                     break;
                 default:
-                    Global.wmi.GetWMI(Convert.ToInt32(a));
+                    Global.wmi.GetWMI(command);
                     break;
             }
         }
@@ -1340,12 +1339,12 @@ namespace HkeyTray
             {
                 return;
             }
-            int num = Convert.ToInt32(array[0]);
-            int num2 = array[1];
-            num2 = (array[2] << 8) + num2;
-            num2 = (array[3] << 16) + num2;
-            num2 = (array[4] << 24) + num2;
-            if (num == 121)
+            int command = Convert.ToInt32(array[0]);
+            int data = array[1];
+            data = (array[2] << 8) + data;
+            data = (array[3] << 16) + data;
+            data = (array[4] << 24) + data;
+            if (command == 121)
             {
                 switch (array[4])
                 {
@@ -1356,23 +1355,21 @@ namespace HkeyTray
                         Global.myDevice.myEC.SetFanSpeedOffset(array[1]);
                         break;
                     default:
-                        Global.wmi.SetWMI(num, (uint)num2);
+                        Global.wmi.SetWMI(command, (uint)data);
                         break;
                 }
             }
-            else if (num != 103)
+            else if (command != 103)
             {
-                Global.wmi.SetWMI(num, (uint)num2);
+                Global.wmi.SetWMI(command, (uint)data);
             }
         }
 
         public void RunEXE(string FileName, string Arguments)
         {
-            Process[] processesByName = Process.GetProcessesByName(FileName.Split('.')[0]);
-            int i = 0;
-            while (i < processesByName.Length)
+            Process[] running = Process.GetProcessesByName(FileName.Split('.')[0]);
+            if (running.Length > 0)
             {
-                _ = processesByName[i];
                 return;
             }
             try
@@ -1560,10 +1557,10 @@ namespace HkeyTray
             if (Global.myCC_status == Global.CC_status.open)
             {
                 Global.myCC_status = Global.CC_status.loading;
-                Process[] processesByName = Process.GetProcessesByName("CC");
-                for (int i = 0; i < processesByName.Length; i++)
+                Process[] ccProcesses = Process.GetProcessesByName("CC");
+                for (int i = 0; i < ccProcesses.Length; i++)
                 {
-                    Process process = Process.GetProcessById(processesByName[i].Id);
+                    Process process = Process.GetProcessById(ccProcesses[i].Id);
                     process.CloseMainWindow();
                     process.WaitForExit(3000);
                     break;
@@ -1583,11 +1580,9 @@ namespace HkeyTray
             CheckCCStatus.Stop();
             try
             {
-                Process[] processesByName = Process.GetProcessesByName("CC");
-                int i = 0;
-                while (i < processesByName.Length)
+                Process[] ccProcesses = Process.GetProcessesByName("CC");
+                if (ccProcesses.Length > 0)
                 {
-                    _ = processesByName[i];
                     Global.myCC_status = Global.CC_status.open;
                     return;
                 }
@@ -1622,20 +1617,20 @@ namespace HkeyTray
 
         private void lang_click(object sender, EventArgs e)
         {
-            ToolStripMenuItem toolStripMenuItem = (ToolStripMenuItem)sender;
-            WriteLanguage(toolStripMenuItem.Tag.ToString());
-            int num = 0;
-            foreach (ToolStripMenuItem item2 in ComboKeysMenu.Items)
+            ToolStripMenuItem selected = (ToolStripMenuItem)sender;
+            WriteLanguage(selected.Tag.ToString());
+            int count = 0;
+            foreach (ToolStripMenuItem item in ComboKeysMenu.Items)
             {
-                if (item2 == toolStripMenuItem)
+                if (item == selected)
                 {
-                    item2.Checked = true;
+                    item.Checked = true;
                 }
                 else
                 {
-                    item2.Checked = false;
+                    item.Checked = false;
                 }
-                if (num++ >= 16)
+                if (count++ >= 16)
                 {
                     break;
                 }
@@ -1654,12 +1649,12 @@ namespace HkeyTray
                 return;
             }
             Global.myCC_status = Global.CC_status.loading;
-            Process[] processesByName = Process.GetProcessesByName("CC");
-            foreach (Process process in processesByName)
+            Process[] ccProcesses = Process.GetProcessesByName("CC");
+            foreach (Process process in ccProcesses)
             {
-                Process processById = Process.GetProcessById(process.Id);
-                processById.CloseMainWindow();
-                processById.WaitForExit(3000);
+                Process cc = Process.GetProcessById(process.Id);
+                cc.CloseMainWindow();
+                cc.WaitForExit(3000);
             }
             Thread.Sleep(2000);
             RunEXE("cc.exe", "");
@@ -1674,19 +1669,18 @@ namespace HkeyTray
         {
             notifyIcon1.ContextMenuStrip = ComboKeysMenu;
             menuItems = ComboKeysMenu.Items;
-            string text = "";
-            text = Convert.ToString(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\ControlCenter2.0\\UI\\", "language", ""));
-            if (text == "")
+            string language = Convert.ToString(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\ControlCenter2.0\\UI\\", "language", ""));
+            if (language == "")
             {
-                text = CultureInfo.CurrentCulture.Name.ToLower();
-                WriteLanguage(text);
+                language = CultureInfo.CurrentCulture.Name.ToLower();
+                WriteLanguage(language);
             }
-            if (text.Contains("en-gb"))
+            if (language.Contains("en-gb"))
             {
                 en_gb.Checked = true;
                 return;
             }
-            if (text.Contains("en-"))
+            if (language.Contains("en-"))
             {
                 en_us.Checked = true;
                 return;
@@ -1694,7 +1688,7 @@ namespace HkeyTray
             foreach (ToolStripItem item in menuItems)
             {
                 ToolStripMenuItem menuItem = item as ToolStripMenuItem;
-                if (menuItem != null && menuItem.Tag != null && text.Contains(menuItem.Tag.ToString()))
+                if (menuItem != null && menuItem.Tag != null && language.Contains(menuItem.Tag.ToString()))
                 {
                     menuItem.Checked = true;
                     break;
@@ -1740,17 +1734,17 @@ namespace HkeyTray
         {
             try
             {
-                Process[] processesByName = Process.GetProcessesByName("CC");
-                foreach (Process process in processesByName)
+                Process[] ccProcesses = Process.GetProcessesByName("CC");
+                foreach (Process process in ccProcesses)
                 {
-                    Process processById = Process.GetProcessById(process.Id);
-                    processById.CloseMainWindow();
-                    processById.WaitForExit(3000);
+                    Process cc = Process.GetProcessById(process.Id);
+                    cc.CloseMainWindow();
+                    cc.WaitForExit(3000);
                 }
                 Global.myCC_status = Global.CC_status.close;
                 CheckCCStatus.Stop();
                 string fileName = Application.StartupPath + "\\QueryKB.exe";
-                Process process2 = new Process
+                Process queryKB = new Process
                 {
                     StartInfo =
                     {
@@ -1759,8 +1753,8 @@ namespace HkeyTray
                         UseShellExecute = false
                     }
                 };
-                process2.Start();
-                process2.Close();
+                queryKB.Start();
+                queryKB.Close();
             }
             catch
             {
