@@ -37,7 +37,7 @@ namespace HkeyTray
             GarneliaMsg_ControlCenter = RegisterWindowMessage(msgstr1);
             if (classInstance == null)
                 classInstance = new ManagementObject(@"root\WMI", @"GARNELIA_GET.InstanceName='ACPI\PNP0C14\0_0'", null);
-            ManagementScope oScope = new ManagementScope(String.Format(@"root\WMI"));
+            ManagementScope oScope = new ManagementScope(@"root\WMI");
             oScope.Connect();
             // Each GARNELIA_EVENT only signals that data is waiting. The handler fetches the
             // payload with GetEvent.
@@ -330,212 +330,210 @@ namespace HkeyTray
         /// </summary>
         private void DoWMI(int command)
         {
-            int test1;
+            int flags;
             switch (command)
             {
                 case 60:
                     // The value was stored as a DWORD by GetWMI, so it reads back as a boxed int.
                     // If the entry is absent, the cast of null throws, and the exception reaches
                     // GetWMI's caller.
-                    test1 = (int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\wmi", "WMI_" + command.ToString(), null);
+                    flags = (int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\wmi", "WMI_" + command.ToString(), null);
 
-                    if ((test1 & 0x00000020) == 0x00000020)
+                    if ((flags & 0x00000020) == 0x00000020)
                         Global.features.WakeUpLanState = 1;
                     else
                         Global.features.WakeUpLanState = 0;
 
                     // The whole raw value is stored as a string, not only the wake-on-LAN bit.
-                    Registry.SetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\", "SupportWakeUpOnLAN", test1.ToString());
+                    Registry.SetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\", "SupportWakeUpOnLAN", flags.ToString());
                     Global.features.SetWakeUpOnLan();
                     break;
                 case 70:
-                    test1 = (int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\wmi\", "WMI_" + command.ToString(), null);
+                    flags = (int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\wmi\", "WMI_" + command.ToString(), null);
                     // Bit 0x1 turns USB off and reloads the active power plan.
-                    if ((test1 & 0x0001) == 1)
+                    if ((flags & 0x0001) == 1)
                     {
                         CallingVariations.SetUSB(0);
                         CallingVariations.ReloadActivePowerPlan();
                     }
-                    if ((test1 & 0x0004) == 0x0004)
+                    if ((flags & 0x0004) == 0x0004)
                         Global.features.USB_Patch = true;
-                    if ((test1 & 0x0010) == 0x0010)
+                    if ((flags & 0x0010) == 0x0010)
                     {
                         Global.features.WithDocking = true;
                         Global.features.DockingTimer.Start();
                     }
-                    if ((test1 & 0x0020) == 0x0020)
+                    if ((flags & 0x0020) == 0x0020)
                         CallingVariations.x72Special();
-                    if ((test1 & 0x0400) == 0x0400)
+                    if ((flags & 0x0400) == 0x0400)
                         CallingVariations.P270_ASPM_Fix();
                     // Bit 0x1000 clears the hotkey status and requests that defaults be loaded.
-                    if ((test1 & 0x1000) == 0x1000)
+                    if ((flags & 0x1000) == 0x1000)
                     {
                         Registry.SetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0", "HotkeyStatus", 0);
                         Registry.SetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2", "sbxinit", "0");
                         Global.features.LoadDefault = true;
                     }
-                    if ((test1 & 0x2000) == 0x2000)
+                    if ((flags & 0x2000) == 0x2000)
                     {
                         Global.features.PCbeep = 1;
                         CallingVariations.pc_beep_Mute(true);
                     }
-                    if ((test1 & 0x4000) == 0x4000)
+                    if ((flags & 0x4000) == 0x4000)
                     {
                         Global.features.RescanUSBDev = 1;
                         Global.features.SetRescanUSBDev();
                     }
-                    if ((test1 & 0x8000) == 0x8000)
+                    if ((flags & 0x8000) == 0x8000)
                         Global.features.TalkBIOS3G = 1;
                     Global.features.TalkBIOS3G = 1;
-                    if ((test1 & 0x20000) == 0x20000)
+                    if ((flags & 0x20000) == 0x20000)
                         Global.features.OCLoadDefault = true;
-                    if ((test1 & 0x40000) == 0x40000)
+                    if ((flags & 0x40000) == 0x40000)
                         Global.features.SynapticsFix = true;
                     break;
                 case 82:
-                    test1 = (int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\wmi", "WMI_" + command.ToString(), null);
-                    if ((test1 & 0x0001) == 1)
+                    flags = (int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\wmi", "WMI_" + command.ToString(), null);
+                    if ((flags & 0x0001) == 1)
                         Global.features.Adapter230W = true;
                     // Bits 4 and 5 give a mode from 0 to 3. Example: 0x25 >> 4 = 2, and 2 & 3 = 2.
-                    Global.features.DefaultPowerConverationMode = test1 >> 4;
+                    Global.features.DefaultPowerConverationMode = flags >> 4;
                     Global.features.DefaultPowerConverationMode = Global.features.DefaultPowerConverationMode & 0x03;
-                    if ((test1 & 0x020000) == 0x020000)
+                    if ((flags & 0x020000) == 0x020000)
                     {
                         Global.features.LightSensor = true;
                         Global.features.LS_Status = 2;
                     }
-                    if ((test1 & 0x040000) == 0x040000)
+                    if ((flags & 0x040000) == 0x040000)
                         Global.features.SupportWlanSlideSwitch = true;
-                    if ((test1 & 0x100000) == 0x100000)
+                    if ((flags & 0x100000) == 0x100000)
                         Global.features.TouchPadSave = 1;
-                    if ((test1 & 0x200000) == 0x200000)
+                    if ((flags & 0x200000) == 0x200000)
                         Global.features.EnergyStar15C = 1;
                     // Flags with an else branch follow the current bits on every call. Flags with
                     // only an if branch are only ever turned on: a later call with the bit clear
                     // leaves them set.
-                    if ((test1 & 0x2000000) == 0x2000000)
+                    if ((flags & 0x2000000) == 0x2000000)
                         Global.features.Audio_UV_LED = true;
                     else
                         Global.features.Audio_UV_LED = false;
-                    if ((test1 & 0x4000000) == 0x4000000)
+                    if ((flags & 0x4000000) == 0x4000000)
                         Global.features.BR_GPU = 1;
                     // On Win8, BR_GPU is 1 whatever bit 0x4000000 says.
                     if (Global.features.OSVersion == "Win8")
                         Global.features.BR_GPU = 1;
-                    if ((test1 & 0x8000000) == 0x8000000)
+                    if ((flags & 0x8000000) == 0x8000000)
                         Global.features.BatteryChargeControl = 1;
                     break;
                 case 84:
-                    test1 = (int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\wmi", "WMI_" + command.ToString(), null);
+                    flags = (int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\wmi", "WMI_" + command.ToString(), null);
 
                     // This flag is set only by bit 0x100000 of command 122. So command 122 has to
                     // be read before command 84 for the GPU switch state to be recorded.
                     if (Global.features.SupportMSHybrid_dGPUSwicth)
                     {
-                        if (test1 == 0)
+                        if (flags == 0)
                             Global.features.WMI_84_GPUSwicth = "0";
                         else
                             Global.features.WMI_84_GPUSwicth = "1";
-                        // @test1 is the verbatim form of the identifier test1, so the stored text
-                        // is the decimal value.
-                        Registry.SetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\", "GPUSwicthStatus", @test1.ToString());
+                        Registry.SetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\", "GPUSwicthStatus", flags.ToString());
                     }
                     break;
 
                 case 122:
-                    test1 = (int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\wmi", "WMI_" + command.ToString(), null);
-                    if ((test1 & 0x00000001) == 0x00000001)
+                    flags = (int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\wmi", "WMI_" + command.ToString(), null);
+                    if ((flags & 0x00000001) == 0x00000001)
                         Global.features.FanSpeedSupport = true;
                     else
                         Global.features.FanSpeedSupport = false;
-                    if ((test1 & 0x00000002) == 0x00000002)
+                    if ((flags & 0x00000002) == 0x00000002)
                         Global.features.SupportGamingGroup = true;
                     else
                         Global.features.SupportGamingGroup = false;
-                    if ((test1 & 0x00000004) == 0x00000004)
+                    if ((flags & 0x00000004) == 0x00000004)
                         Global.features.Support3dHeadphone = true;
                     else
                         Global.features.Support3dHeadphone = false;
-                    if ((test1 & 0x00000008) == 0x00000008)
+                    if ((flags & 0x00000008) == 0x00000008)
                         Global.features.SupportTpColor = true;
                     else
                         Global.features.SupportTpColor = false;
-                    if ((test1 & 0x00000010) == 0x00000010)
+                    if ((flags & 0x00000010) == 0x00000010)
                         Global.features.CustomFanSupport = true;
                     else
                         Global.features.CustomFanSupport = false;
-                    if ((test1 & 0x00000020) == 0x00000020)
+                    if ((flags & 0x00000020) == 0x00000020)
                         Global.features.WakeUpLanSupport = true;
                     else
                         Global.features.WakeUpLanSupport = false;
-                    if ((test1 & 0x00000040) == 0x00000040)
+                    if ((flags & 0x00000040) == 0x00000040)
                         Global.features.SupportCheckNotAirplaneOsd = true;
-                    if ((test1 & 0x00000100) == 0x00000100)
+                    if ((flags & 0x00000100) == 0x00000100)
                         Global.features.SupportUsbHubReset = true;
                     else
                         Global.features.SupportUsbHubReset = false;
-                    if ((test1 & 0x00000200) == 0x00000200)
+                    if ((flags & 0x00000200) == 0x00000200)
                         Global.features.SupportBootChangeCPUVoltage = true;
-                    if ((test1 & 0x00000400) == 0x00000400)
+                    if ((flags & 0x00000400) == 0x00000400)
                         Registry.SetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\", "PCIe_ssd", @"1");
                     else
                         Registry.SetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\", "PCIe_ssd", @"0");
                     // This runs after the bit 0x8 check and overwrites it. Only bit 0x800 decides
                     // the final SupportTpColor.
-                    if ((test1 & 0x00000800) == 0x00000800)
+                    if ((flags & 0x00000800) == 0x00000800)
                         Global.features.SupportTpColor = true;
                     else
                         Global.features.SupportTpColor = false;
-                    if ((test1 & 0x00001000) == 0x00001000)
+                    if ((flags & 0x00001000) == 0x00001000)
                         Global.features.SupportLightbar = true;
                     else
                         Global.features.SupportLightbar = false;
-                    if ((test1 & 0x00002000) == 0x00002000)
+                    if ((flags & 0x00002000) == 0x00002000)
                         Global.features.Need3gSolution = true;
                     else
                         Global.features.Need3gSolution = false;
-                    if ((test1 & 0x00008000) == 0x00008000)
+                    if ((flags & 0x00008000) == 0x00008000)
                         Global.features.SupportFanLess = true;
                     else
                         Global.features.SupportFanLess = false;
                     // This bit can only clear FanExists and never sets it back to true.
-                    if ((test1 & 0x00010000) == 0x00010000)
+                    if ((flags & 0x00010000) == 0x00010000)
                         Global.features.FanExists = false;
-                    if ((test1 & 0x00020000) == 0x00020000)
+                    if ((flags & 0x00020000) == 0x00020000)
                         Global.features.SupportTpSmbios = true;
-                    if ((test1 & 0x00040000) == 0x00040000)
+                    if ((flags & 0x00040000) == 0x00040000)
                         Global.features.SupportLogoColor = true;
-                    if ((test1 & 0x00080000) == 0x00080000)
+                    if ((flags & 0x00080000) == 0x00080000)
                         Global.features.SupportWmi3dHp = true;
-                    if ((test1 & 0x00100000) == 0x00100000)
+                    if ((flags & 0x00100000) == 0x00100000)
                         Global.features.SupportMSHybrid_dGPUSwicth = true;
-                    if ((test1 & 0x00200000) == 0x00200000)
+                    if ((flags & 0x00200000) == 0x00200000)
                         Global.features.SupportEthernetLED = true;
-                    if ((test1 & 0x00400000) == 0x00400000)
+                    if ((flags & 0x00400000) == 0x00400000)
                         Global.features.SupportEss = true;
-                    if ((test1 & 0x00800000) == 0x00800000)
+                    if ((flags & 0x00800000) == 0x00800000)
                         Global.features.SupportCPUOC = true;
-                    if ((test1 & 0x01000000) == 0x01000000)
+                    if ((flags & 0x01000000) == 0x01000000)
                         Global.features.SupportXMP = true;
                     else
                         Global.features.SupportXMP = false;
                     // These shifts test bits 26, 27 and 28, the same as masks 0x4000000, 0x8000000
                     // and 0x10000000.
-                    if (((test1 >> 26) & 0x01) == 0x01)
+                    if (((flags >> 26) & 0x01) == 0x01)
                         Global.features.SupportGPUOC_WMI = 1;
                     else
                         Global.features.SupportGPUOC_WMI = 0;
-                    if (((test1 >> 27) & 0x01) == 0x01)
+                    if (((flags >> 27) & 0x01) == 0x01)
                         Global.features.SupportGPUcustom_WMI = 1;
                     else
                         Global.features.SupportGPUcustom_WMI = 0;
-                    if (((test1 >> 28) & 0x01) == 0x01)
+                    if (((flags >> 28) & 0x01) == 0x01)
                         Global.features.SupportKBLEDsleep_WMI = 1;
                     else
                         Global.features.SupportKBLEDsleep_WMI = 0;
                     // A bool passed to SetValue is stored as the string "True" or "False", not as
                     // a DWORD.
-                    if ((test1 & 0x40000000) == 0x40000000)
+                    if ((flags & 0x40000000) == 0x40000000)
                         Registry.SetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\", "SupportHW_P_state", true);
                     else
                         Registry.SetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\", "SupportHW_P_state", false);
@@ -793,9 +791,7 @@ namespace HkeyTray
                         break;
                 }
                 ManagementBaseObject outParams = classInstance.InvokeMethod(CmdMethod, null, null);
-                object MethodResult1 = outParams["Data"];
-                byte[] numbers = new byte[255];
-                numbers = (byte[])((ManagementBaseObject)outParams["Data"]).GetPropertyValue("bytes");
+                byte[] numbers = (byte[])((ManagementBaseObject)outParams["Data"]).GetPropertyValue("bytes");
                 Registry.SetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\wmi", key, numbers);
                 Global.features.SendMessageToCC(2, command, numbers);
             }
@@ -842,8 +838,7 @@ namespace HkeyTray
         /// </summary>
         public int WMI_14()
         {
-            byte[] numbers2 = new byte[255];
-            numbers2 = (byte[])Registry.GetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\wmi", "WMI_14", null);
+            byte[] numbers2 = (byte[])Registry.GetValue(@"HKEY_CURRENT_USER\Software\ControlCenter2.0\wmi", "WMI_14", null);
             result = SetWMIPackage(14, "WMI_14", numbers2);
             return result;
         }
