@@ -284,8 +284,7 @@ namespace HkeyTray
         /// </summary>
         public static int GetGarneliaProductID()
         {
-            int tmpInt = GetProductID_PCI();
-            return tmpInt;
+            return GetProductID_PCI();
         }
         /// <summary>
         /// Maps the PCI product ID to a model name. The checks run top to bottom and the first

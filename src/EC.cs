@@ -290,24 +290,24 @@ namespace HkeyTray
             // outside 0–255 makes Convert.ToByte throw.
             _ECData_WMI14[2] = Convert.ToByte(Registry.GetValue(regkey + "Fan1", "T2", 0));
             _ECData_WMI14[3] = Convert.ToByte(Registry.GetValue(regkey + "Fan1", "D2", 0));
-            _ECData_WMI14[3] = (byte)((double)_ECData_WMI14[3] * 2.55);
+            _ECData_WMI14[3] = (byte)(_ECData_WMI14[3] * 2.55);
             _ECData_WMI14[4] = Convert.ToByte(Registry.GetValue(regkey + "Fan1", "T3", 0));
             _ECData_WMI14[5] = Convert.ToByte(Registry.GetValue(regkey + "Fan1", "D3", 0));
-            _ECData_WMI14[5] = (byte)((double)_ECData_WMI14[5] * 2.55);
+            _ECData_WMI14[5] = (byte)(_ECData_WMI14[5] * 2.55);
 
             _ECData_WMI14[6] = Convert.ToByte(Registry.GetValue(regkey + "Fan2", "T2", 0));
             _ECData_WMI14[7] = Convert.ToByte(Registry.GetValue(regkey + "Fan2", "D2", 0));
-            _ECData_WMI14[7] = (byte)((double)_ECData_WMI14[7] * 2.55);
+            _ECData_WMI14[7] = (byte)(_ECData_WMI14[7] * 2.55);
             _ECData_WMI14[8] = Convert.ToByte(Registry.GetValue(regkey + "Fan2", "T3", 0));
             _ECData_WMI14[9] = Convert.ToByte(Registry.GetValue(regkey + "Fan2", "D3", 0));
-            _ECData_WMI14[9] = (byte)((double)_ECData_WMI14[9] * 2.55);
+            _ECData_WMI14[9] = (byte)(_ECData_WMI14[9] * 2.55);
 
             _ECData_WMI14[10] = Convert.ToByte(Registry.GetValue(regkey + "Fan3", "T2", 0));
             _ECData_WMI14[11] = Convert.ToByte(Registry.GetValue(regkey + "Fan3", "D2", 0));
-            _ECData_WMI14[11] = (byte)((double)_ECData_WMI14[11] * 2.55);
+            _ECData_WMI14[11] = (byte)(_ECData_WMI14[11] * 2.55);
             _ECData_WMI14[12] = Convert.ToByte(Registry.GetValue(regkey + "Fan3", "T3", 0));
             _ECData_WMI14[13] = Convert.ToByte(Registry.GetValue(regkey + "Fan3", "D3", 0));
-            _ECData_WMI14[13] = (byte)((double)_ECData_WMI14[13] * 2.55);  
+            _ECData_WMI14[13] = (byte)(_ECData_WMI14[13] * 2.55);  
 
             // This must follow the writes above, since the slopes are computed from these points.
             // The buffer is stored under wmi\WMI_14 before WMI_14() is called.
@@ -462,17 +462,17 @@ namespace HkeyTray
         /// </summary>
         private void Load_FAN_Rxx()
         {
-            _Fan1.R12 = (int)Math.Round((double)(Fan1.D2 - Fan1.D1) / (double)(Fan1.T2 - Fan1.T1) * 2.55 * 16.0, 0);
-            _Fan1.R23 = (int)Math.Round((double)(Fan1.D3 - Fan1.D2) / (double)(Fan1.T3 - Fan1.T2) * 2.55 * 16.0, 0);
-            _Fan1.R34 = (int)Math.Round((double)(Fan1.D4 - Fan1.D3) / (double)(Fan1.T4 - Fan1.T3) * 2.55 * 16.0, 0);
+            _Fan1.R12 = (int)Math.Round((double)(Fan1.D2 - Fan1.D1) / (Fan1.T2 - Fan1.T1) * 2.55 * 16.0, 0);
+            _Fan1.R23 = (int)Math.Round((double)(Fan1.D3 - Fan1.D2) / (Fan1.T3 - Fan1.T2) * 2.55 * 16.0, 0);
+            _Fan1.R34 = (int)Math.Round((double)(Fan1.D4 - Fan1.D3) / (Fan1.T4 - Fan1.T3) * 2.55 * 16.0, 0);
 
-            _Fan2.R12 = (int)Math.Round((double)(Fan2.D2 - Fan2.D1) / (double)(Fan2.T2 - Fan2.T1) * 2.55 * 16.0, 0);
-            _Fan2.R23 = (int)Math.Round((double)(Fan2.D3 - Fan2.D2) / (double)(Fan2.T3 - Fan2.T2) * 2.55 * 16.0, 0);
-            _Fan2.R34 = (int)Math.Round((double)(Fan2.D4 - Fan2.D3) / (double)(Fan2.T4 - Fan2.T3) * 2.55 * 16.0, 0);
+            _Fan2.R12 = (int)Math.Round((double)(Fan2.D2 - Fan2.D1) / (Fan2.T2 - Fan2.T1) * 2.55 * 16.0, 0);
+            _Fan2.R23 = (int)Math.Round((double)(Fan2.D3 - Fan2.D2) / (Fan2.T3 - Fan2.T2) * 2.55 * 16.0, 0);
+            _Fan2.R34 = (int)Math.Round((double)(Fan2.D4 - Fan2.D3) / (Fan2.T4 - Fan2.T3) * 2.55 * 16.0, 0);
 
-            _Fan3.R12 = (int)Math.Round((double)(Fan3.D2 - Fan3.D1) / (double)(Fan3.T2 - Fan3.T1) * 2.55 * 16.0, 0);
-            _Fan3.R23 = (int)Math.Round((double)(Fan3.D3 - Fan3.D2) / (double)(Fan3.T3 - Fan3.T2) * 2.55 * 16.0, 0);
-            _Fan3.R34 = (int)Math.Round((double)(Fan3.D4 - Fan3.D3) / (double)(Fan3.T4 - Fan3.T3) * 2.55 * 16.0, 0);
+            _Fan3.R12 = (int)Math.Round((double)(Fan3.D2 - Fan3.D1) / (Fan3.T2 - Fan3.T1) * 2.55 * 16.0, 0);
+            _Fan3.R23 = (int)Math.Round((double)(Fan3.D3 - Fan3.D2) / (Fan3.T3 - Fan3.T2) * 2.55 * 16.0, 0);
+            _Fan3.R34 = (int)Math.Round((double)(Fan3.D4 - Fan3.D3) / (Fan3.T4 - Fan3.T3) * 2.55 * 16.0, 0);
 
             string regkey = "Software\\ControlCenter2.0\\EC\\";
             Registry.CurrentUser.CreateSubKey(regkey).Close();

@@ -135,7 +135,7 @@ namespace HkeyTray
                 if (_Name != ModeType.entertainment) return;
                 string modesRegPath = "Software\\ControlCenter2.0\\" + this.Name.ToString();
                 RegistryKey rkmodes = Registry.CurrentUser.CreateSubKey(modesRegPath);
-                rkmodes.SetValue("AirplaneMode", (int)value, RegistryValueKind.DWord);
+                rkmodes.SetValue("AirplaneMode", value, RegistryValueKind.DWord);
                 rkmodes.Close();
             }
         }
@@ -152,7 +152,7 @@ namespace HkeyTray
                 if (_Name != ModeType.entertainment) return;
                 string modesRegPath = "Software\\ControlCenter2.0\\" + this.Name.ToString();
                 RegistryKey rkmodes = Registry.CurrentUser.CreateSubKey(modesRegPath);
-                rkmodes.SetValue("CCD", (int)value, RegistryValueKind.DWord);
+                rkmodes.SetValue("CCD", value, RegistryValueKind.DWord);
                 rkmodes.Close();
             }
         }
@@ -169,7 +169,7 @@ namespace HkeyTray
                 if (_Name != ModeType.entertainment) return;
                 string modesRegPath = "Software\\ControlCenter2.0\\" + this.Name.ToString();
                 RegistryKey rkmodes = Registry.CurrentUser.CreateSubKey(modesRegPath);
-                rkmodes.SetValue("HeadPhone", (int)value, RegistryValueKind.DWord);
+                rkmodes.SetValue("HeadPhone", value, RegistryValueKind.DWord);
                 rkmodes.Close();
             }
         }
@@ -186,7 +186,7 @@ namespace HkeyTray
                 if (_Name != ModeType.entertainment) return;
                 string modesRegPath = "Software\\ControlCenter2.0\\" + this.Name.ToString();
                 RegistryKey rkmodes = Registry.CurrentUser.CreateSubKey(modesRegPath);
-                rkmodes.SetValue("KBSleepTimer", (int)value, RegistryValueKind.DWord);
+                rkmodes.SetValue("KBSleepTimer", value, RegistryValueKind.DWord);
                 rkmodes.Close();
             }
         }

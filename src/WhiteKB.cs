@@ -101,9 +101,8 @@ namespace HkeyTray
         public void SetKBLEDSleepTimer()
         {
             int iSubCmd = 24;
-            int _iKbSleepLEDTimer = _myKB._iKbSleepLEDTimer;
 
-            Global.wmi.SetWMI(121, iSubCmd, (uint)_iKbSleepLEDTimer);
+            Global.wmi.SetWMI(121, iSubCmd, (uint)_myKB._iKbSleepLEDTimer);
          
             WrirteReg();
 
