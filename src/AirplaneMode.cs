@@ -160,12 +160,12 @@ namespace HkeyTray
             // A missing value reads as 0 and is treated like any state other than 1.
             if ((int)Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\RadioManagement\\SystemRadioState", "", 0) == 1)
             {
-                Global.wmi.SetWMI((int)BitConverter.ToUInt32(new byte[] { 121, 0, 0, 0 }, 0), 26, 1);
+                Global.wmi.SetWMI(121, 26, 1);
                 content[1] = 1;
             }
             else
             {
-                Global.wmi.SetWMI((int)BitConverter.ToUInt32(new byte[] { 121, 0, 0, 0 }, 0), 26, 0);
+                Global.wmi.SetWMI(121, 26, 0);
                 content[1] = 0;
             }
 

@@ -971,13 +971,13 @@ namespace HkeyTray
             {
                 switch (Convert.ToInt32(e.NewEvent.Properties["EventType"].Value))
                 {
-                    case 4:
+                    case PBT_APMSUSPEND:
                         OnSleep();
-                        PostMessage(HWND_BROADCAST, GarneliaMsg_HkeyTray, 0, 4);
+                        PostMessage(HWND_BROADCAST, GarneliaMsg_HkeyTray, 0, PBT_APMSUSPEND);
                         break;
-                    case 7:
+                    case PBT_APMRESUMESUSPEND:
                         OnResume();
-                        PostMessage(HWND_BROADCAST, GarneliaMsg_HkeyTray, 0, 7);
+                        PostMessage(HWND_BROADCAST, GarneliaMsg_HkeyTray, 0, PBT_APMRESUMESUSPEND);
                         break;
                 }
             }

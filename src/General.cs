@@ -141,11 +141,11 @@ namespace HkeyTray
             try
             {
                 // Picking the default profile first copies it over the editable entertainment
-                // profile, then stores 4 in place of the requested value.
+                // profile, then stores entertainment in place of the requested value.
                 if (value ==(int)ModeType.def_entertainment)
                 {
                     Global.myDevice.Entertainment_Load_Default();
-                    value = 4;
+                    value = (int)ModeType.entertainment;
                 }
                 // Parsing the number's string accepts any integer, even one ModeType does not
                 // define. Any exception, here or while applying, is swallowed, so a failed change
@@ -388,7 +388,7 @@ namespace HkeyTray
                 // Per-key keyboards get two reports: brightness under 0x06, then status 1 under
                 // 0x05, so the panel shows the keyboard as on.
                 ByteArray_4[0] = 0x06;
-                ByteArray_4[1] = ByteArray_4[1] = Global.myDevice.myLEDPerKey.KBbrightness;
+                ByteArray_4[1] = Global.myDevice.myLEDPerKey.KBbrightness;
                 Global.features.SendMessageToCC((int)CommandType.KB, 2, ByteArray_4);
                 ByteArray_4[0] = 0x05;
                 ByteArray_4[1] = 0x01;
@@ -412,7 +412,7 @@ namespace HkeyTray
             {
                 Global.myDevice.myLEDPerKey.Perkey_SetKBbrightnessUp();
                 ByteArray_4[0] = 0x06;
-                ByteArray_4[1] = ByteArray_4[1] = Global.myDevice.myLEDPerKey.KBbrightness;
+                ByteArray_4[1] = Global.myDevice.myLEDPerKey.KBbrightness;
                 Global.features.SendMessageToCC((int)CommandType.KB, 2, ByteArray_4);
                 ByteArray_4[0] = 0x05;
                 ByteArray_4[1] = 0x01;

@@ -391,18 +391,17 @@ namespace HkeyTray
             this.SetKbBrightness(this._myKB._iKbBrightness);
             System.Threading.Thread.Sleep(500);
 
-            // The case numbers follow KB_Mode order: random=0, custom=1 up to flash=7. Only custom
-            // and breath send the three zone colours before the mode word. An unknown mode leaves
-            // SendData at 0.
+            // Only custom and breath send the three zone colours before the mode word. An unknown
+            // mode leaves SendData at 0.
             switch (this._myKB._iKbMode)
             {
-                case 1:
+                case (int)KB_Mode.custom:
                     this.SetKB_Color(KbPart.left, this._myKB.left);
                     this.SetKB_Color(KbPart.mid, this._myKB.mid);
                     this.SetKB_Color(KbPart.right, this._myKB.right);
                     SendData = 0x0;
                     break;
-                case 2:
+                case (int)KB_Mode.breath:
                     this.SetKB_Color(KbPart.left, this._myKB.left);
                     this.SetKB_Color(KbPart.mid, this._myKB.mid);
                     this.SetKB_Color(KbPart.right, this._myKB.right);
@@ -413,22 +412,22 @@ namespace HkeyTray
                     data |= 1 << 28;
                     SendData = 0x0 | 0xA000 | data;
                     break;
-                case 0:
+                case (int)KB_Mode.random:
                     SendData = 0x70000000;
                     break;
-                case 7:
+                case (int)KB_Mode.flash:
                     SendData = 0xA0000000;
                     break;
-                case 6:
+                case (int)KB_Mode.tempo:
                     SendData = 0x90000000;
                     break;
-                case 5:
+                case (int)KB_Mode.dance:
                     SendData = 0x80000000;
                     break;
-                case 4:
+                case (int)KB_Mode.wave:
                     SendData = 0xB0000000;
                     break;
-                case 3:
+                case (int)KB_Mode.cycle:
                     SendData = 0x33000000;
                     break;
             }
@@ -442,15 +441,15 @@ namespace HkeyTray
             // Only left, mid and right have a command (0xF0 to 0xF2). Any other part is sent with
             // command 0.
             int SendCmd = 0;
-            switch ((int)kbpart)
+            switch (kbpart)
             {
-                case (int)KbPart.left:
+                case KbPart.left:
                     SendCmd = 0xF0;
                     break;
-                case (int)KbPart.mid:
+                case KbPart.mid:
                     SendCmd = 0xF1;
                     break;
-                case (int)KbPart.right:
+                case KbPart.right:
                     SendCmd = 0xF2;
                     break;
             }
