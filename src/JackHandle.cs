@@ -111,8 +111,8 @@ namespace HkeyTray
 
                     if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                     {
-                        // Passing a nonzero code makes CheckError throw whatever the thread's last
-                        // error is.
+                        // A nonzero code makes CheckError throw, which ends the loop at the end of
+                        // the list.
                         CheckError("No device found matching filter.", 851967);
                     }
                     CheckError("SetupDiEnumDeviceInfo", -1);
