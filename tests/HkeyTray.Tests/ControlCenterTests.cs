@@ -5,7 +5,7 @@ using Xunit;
 namespace HkeyTray.Tests
 {
     /// <summary>
-    /// The control center's WM_COPYDATA messages (jobs 12 to 17), sent through the console.
+    /// The control center's WM_COPYDATA messages, sent through the console.
     /// </summary>
     [Collection("tray")]
     public class ControlCenterTests

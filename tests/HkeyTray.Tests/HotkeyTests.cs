@@ -3,7 +3,7 @@ using Xunit;
 namespace HkeyTray.Tests
 {
     /// <summary>
-    /// Firmware hotkey and EC events (jobs 6 to 11), raised as GARNELIA_EVENT on the console.
+    /// Firmware hotkey and EC events, raised as GARNELIA_EVENT on the console.
     /// </summary>
     [Collection("tray")]
     public class HotkeyTests

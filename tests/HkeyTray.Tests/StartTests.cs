@@ -4,7 +4,7 @@ using Xunit;
 namespace HkeyTray.Tests
 {
     /// <summary>
-    /// Job 1 (start) and the tray's own menu and icon (jobs 2 to 5).
+    /// The start and the tray's own menu and icon.
     /// </summary>
     [Collection("tray")]
     public class StartTests

@@ -6,7 +6,7 @@ using Xunit;
 namespace HkeyTray.Tests
 {
     /// <summary>
-    /// Start-time GPU work and the events Windows and the jack helper send (jobs 18 to 21).
+    /// Start-time GPU work and the events Windows and the jack helper send.
     /// </summary>
     [Collection("tray")]
     public class SystemEventTests

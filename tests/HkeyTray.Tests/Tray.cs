@@ -11,7 +11,7 @@ namespace HkeyTray.Tests
 {
     /// <summary>
     /// One tray for the whole run, started as Program.Main starts it (Application.Run(new Form1())),
-    /// on its own UI thread. Jobs are started through the stand-ins' console (firmware events,
+    /// on its own UI thread. Its work is started through the stand-ins' console (firmware events,
     /// control center messages, Windows events) or the tray's own menu items, and their results
     /// read from the registry, the tray's windows and the lines the stand-ins print (STUBS_LOG).
     /// </summary>
