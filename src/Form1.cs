@@ -1071,16 +1071,16 @@ namespace HkeyTray
         public void ExecControlCenter(object a, int dwData)
         {
             byte[] ByteArray_ToCC = new byte[4];
-            byte[] BAT_Data = (byte[])a;
-            if (BAT_Data.Length < 4)
+            byte[] ByteArray_FromCC = (byte[])a;
+            if (ByteArray_FromCC.Length < 4)
             {
-                Array.Resize(ref BAT_Data, 4);
+                Array.Resize(ref ByteArray_FromCC, 4);
             }
             Invoke(new MethodInvoker(delegate
             {
                 if (dwData == 1)
                 {
-                    switch (BAT_Data[0])
+                    switch (ByteArray_FromCC[0])
                     {
                         case 0:
                         case 18:
@@ -1091,29 +1091,29 @@ namespace HkeyTray
                         case 25:
                             break;
                         case 1:
-                            Global.myDevice.SetCCD(BAT_Data[1]);
+                            Global.myDevice.SetCCD(ByteArray_FromCC[1]);
                             break;
                         case 2:
-                            Global.features.SetTouchPad(BAT_Data[1]);
+                            Global.features.SetTouchPad(ByteArray_FromCC[1]);
                             break;
                         case 3:
-                            Global.features.SetGPUSwitch(BAT_Data[1]);
+                            Global.features.SetGPUSwitch(ByteArray_FromCC[1]);
                             break;
                         case 4:
                             Global.features.SetLCD_BackLight(0);
                             break;
                         case 5:
-                            Global.features.SetFanMode(BAT_Data[1], BAT_Data[2]);
+                            Global.features.SetFanMode(ByteArray_FromCC[1], ByteArray_FromCC[2]);
                             break;
                         case 6:
-                            Global.features.SetLWinKey(BAT_Data[1]);
+                            Global.features.SetLWinKey(ByteArray_FromCC[1]);
                             break;
                         case 7:
-                            Global.myDevice.ChangeCurrentMode(BAT_Data[1]);
+                            Global.myDevice.ChangeCurrentMode(ByteArray_FromCC[1]);
                             UpdateNotiryIcon();
                             break;
                         case 8:
-                            Global.myDevice.SetAirplaneMode(BAT_Data[1]);
+                            Global.myDevice.SetAirplaneMode(ByteArray_FromCC[1]);
                             break;
                         case 9:
                             Global.features.SetKBLedIndicator(20);
@@ -1131,7 +1131,7 @@ namespace HkeyTray
                             UpdateLiveInfo.Stop();
                             break;
                         case 14:
-                            Global.myDevice.current_mode.SetHeadPhone(BAT_Data[1]);
+                            Global.myDevice.current_mode.SetHeadPhone(ByteArray_FromCC[1]);
                             break;
                         case 15:
                             Global.myCC_status = Global.CC_status.open;
@@ -1141,7 +1141,7 @@ namespace HkeyTray
                             break;
                         case 17:
                             {
-                                int voltage = (BAT_Data[2] << 8) + BAT_Data[1];
+                                int voltage = (ByteArray_FromCC[2] << 8) + ByteArray_FromCC[1];
                                 Global.features.SetMemoryVoltage(voltage);
                                 break;
                             }
@@ -1168,7 +1168,7 @@ namespace HkeyTray
                     {
                         return;
                     }
-                    switch (BAT_Data[0])
+                    switch (ByteArray_FromCC[0])
                     {
                         case 15:
                         case 32:
@@ -1176,9 +1176,9 @@ namespace HkeyTray
                         case 14:
                             if (Global.features.Support6WhKb)
                             {
-                                Global.myDevice.SetKbBrightness(BAT_Data[1]);
+                                Global.myDevice.SetKbBrightness(ByteArray_FromCC[1]);
                             }
-                            else if (BAT_Data[1] == 0)
+                            else if (ByteArray_FromCC[1] == 0)
                             {
                                 Global.myDevice.myLedKB.myKB._iKbStatus = 0;
                                 Global.myDevice.myLedKB.SetLEDKBOnOff();
@@ -1186,11 +1186,11 @@ namespace HkeyTray
                             else
                             {
                                 Global.myDevice.myLedKB.myKB._iKbStatus = 1;
-                                Global.myDevice.SetKbBrightness(BAT_Data[1]);
+                                Global.myDevice.SetKbBrightness(ByteArray_FromCC[1]);
                             }
                             break;
                         case 16:
-                            Global.myDevice.current_mode.SetKB_Sleep_time(BAT_Data[2] + (BAT_Data[3] << 8));
+                            Global.myDevice.current_mode.SetKB_Sleep_time(ByteArray_FromCC[2] + (ByteArray_FromCC[3] << 8));
                             break;
                         case 17:
                             {
@@ -1200,7 +1200,7 @@ namespace HkeyTray
                                 break;
                             }
                         case 18:
-                            if (BAT_Data[1] == 0)
+                            if (ByteArray_FromCC[1] == 0)
                             {
                                 Global.myDevice.myLEDPerKey.KBStatus = 1;
                                 Global.myDevice.myLEDPerKey.SetKbStatus();
@@ -1208,8 +1208,8 @@ namespace HkeyTray
                             else
                             {
                                 Global.myDevice.myLEDPerKey.KBStatus = 1;
-                                Global.myDevice.myLEDPerKey.KBbrightness = BAT_Data[1];
-                                Global.myDevice.myLEDPerKey.KBSpeed = BAT_Data[2];
+                                Global.myDevice.myLEDPerKey.KBbrightness = ByteArray_FromCC[1];
+                                Global.myDevice.myLEDPerKey.KBSpeed = ByteArray_FromCC[2];
                                 Global.myDevice.myLEDPerKey.Perkey_SetLedBrightnessAndSpeed();
                                 Global.myDevice.current_mode.SetKB_Sleep_time(Global.myDevice.current_mode.KB_Sleep_time);
                             }
@@ -1225,9 +1225,9 @@ namespace HkeyTray
                             break;
                         case 20:
                             Global.myDevice.myLEDPerKey.Perkey_BreathStatus = 1;
-                            Global.myDevice.myLEDPerKey.Breath_R = BAT_Data[1];
-                            Global.myDevice.myLEDPerKey.Breath_G = BAT_Data[2];
-                            Global.myDevice.myLEDPerKey.Breath_B = BAT_Data[3];
+                            Global.myDevice.myLEDPerKey.Breath_R = ByteArray_FromCC[1];
+                            Global.myDevice.myLEDPerKey.Breath_G = ByteArray_FromCC[2];
+                            Global.myDevice.myLEDPerKey.Breath_B = ByteArray_FromCC[3];
                             Global.myDevice.myLEDPerKey.Load_PerKey_Effet(1);
                             Global.myDevice.current_mode.SetKB_Sleep_time(Global.myDevice.current_mode.KB_Sleep_time);
                             break;
@@ -1238,9 +1238,9 @@ namespace HkeyTray
                             break;
                         case 22:
                             Global.myDevice.myLEDPerKey.Perkey_BlinkStatus = 1;
-                            Global.myDevice.myLEDPerKey.Blink_R = BAT_Data[1];
-                            Global.myDevice.myLEDPerKey.Blink_G = BAT_Data[2];
-                            Global.myDevice.myLEDPerKey.Blink_B = BAT_Data[3];
+                            Global.myDevice.myLEDPerKey.Blink_R = ByteArray_FromCC[1];
+                            Global.myDevice.myLEDPerKey.Blink_G = ByteArray_FromCC[2];
+                            Global.myDevice.myLEDPerKey.Blink_B = ByteArray_FromCC[3];
                             Global.myDevice.myLEDPerKey.Load_PerKey_Effet(2);
                             Global.myDevice.current_mode.SetKB_Sleep_time(Global.myDevice.current_mode.KB_Sleep_time);
                             break;
@@ -1267,9 +1267,9 @@ namespace HkeyTray
                             break;
                         case 28:
                             Global.myDevice.myLEDPerKey.Perkey_RippleStatus = 1;
-                            Global.myDevice.myLEDPerKey.Ripple_R = BAT_Data[1];
-                            Global.myDevice.myLEDPerKey.Ripple_G = BAT_Data[2];
-                            Global.myDevice.myLEDPerKey.Ripple_B = BAT_Data[3];
+                            Global.myDevice.myLEDPerKey.Ripple_R = ByteArray_FromCC[1];
+                            Global.myDevice.myLEDPerKey.Ripple_G = ByteArray_FromCC[2];
+                            Global.myDevice.myLEDPerKey.Ripple_B = ByteArray_FromCC[3];
                             Global.myDevice.myLEDPerKey.Load_PerKey_Effet(5);
                             Global.myDevice.current_mode.SetKB_Sleep_time(Global.myDevice.current_mode.KB_Sleep_time);
                             break;
