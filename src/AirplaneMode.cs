@@ -63,13 +63,13 @@ namespace HkeyTray
                     {
                         // Fires on every change to the default value under SystemRadioState,
                         // whatever changed the radio state.
-                        ManagementEventWatcher watcher2 = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM RegistryValueChangeEvent " +
+                        ManagementEventWatcher watcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM RegistryValueChangeEvent " +
                                                                                  "WHERE Hive = 'HKEY_LOCAL_MACHINE'" +
                                                                                  "AND KeyPath = 'SYSTEM\\\\CurrentControlSet\\\\Control\\\\RadioManagement\\\\SystemRadioState' " +
                                                                                  "AND ValueName=''"));
                         Console.WriteLine("Waiting for an event...");
-                        watcher2.EventArrived += new EventArrivedEventHandler(this.AirPlaneModeHandleEvent);
-                        watcher2.Start();
+                        watcher.EventArrived += new EventArrivedEventHandler(this.AirPlaneModeHandleEvent);
+                        watcher.Start();
                     }
                     if (SupportBIOS_Airplane)
                     {
@@ -83,13 +83,13 @@ namespace HkeyTray
                 Global.features.SetAirplaneHotkey(1);
                 if (CheckBIOS_Airplane_Device())
                 {
-                    ManagementEventWatcher watcher2 = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM RegistryValueChangeEvent " +
+                    ManagementEventWatcher watcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM RegistryValueChangeEvent " +
                                                                                  "WHERE Hive = 'HKEY_LOCAL_MACHINE'" +
                                                                                  "AND KeyPath = 'SYSTEM\\\\CurrentControlSet\\\\Control\\\\RadioManagement\\\\SystemRadioState' " +
                                                                                  "AND ValueName=''"));
                     Console.WriteLine("Waiting for an event...");
-                    watcher2.EventArrived += new EventArrivedEventHandler(this.AirPlaneModeHandleEvent);
-                    watcher2.Start();
+                    watcher.EventArrived += new EventArrivedEventHandler(this.AirPlaneModeHandleEvent);
+                    watcher.Start();
                 }
                 if (SupportBIOS_Airplane)
                 {

@@ -106,11 +106,11 @@ namespace HkeyTray
                 {
                     return 9999;
                 }
-                Get_GPU_TotalNumber gpuapi2 = (Get_GPU_TotalNumber)Marshal.GetDelegateForFunctionPointer(
+                Get_GPU_TotalNumber get_GPU_TotalNumber = (Get_GPU_TotalNumber)Marshal.GetDelegateForFunctionPointer(
                                           pAddressOfFunctionToCall,
                                           typeof(Get_GPU_TotalNumber));
                 // Later calls use this count to decide whether GPU index 1 is driven too.
-                GPU_TotalNumber = gpuapi2();
+                GPU_TotalNumber = get_GPU_TotalNumber();
 
                 pAddressOfFunctionToCall = GetProcAddress(pDll, "Get_GPU_name");
                 if (pAddressOfFunctionToCall == IntPtr.Zero)
